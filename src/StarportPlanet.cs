@@ -40,5 +40,7 @@ namespace PelleRex.Starport
 
         public int PlasmaAmmoReserve;        // 等离子炮弹药储备
         public UISpaceGuideEntry SpaceLabel;  // 星港专用导航卡
+        public Starmap.SpaceLabel ClusterLabel; // 星图星团视图浮动标签
+        public int SpaceLabelAstroCursor = -1; // 星团标签已定位的游标
     }
 }

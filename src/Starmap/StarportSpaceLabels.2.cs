@@ -2,13 +2,13 @@ using UnityEngine;
 
 namespace PelleRex.Starport.Starmap
 {
-    internal static class StarportSpaceLabels
+    public static partial class StarportSpaceLabels
     {
         /// <summary>
         /// Called repeatedly. For each station around the local star it opens and positions one
         /// in-space label, and closes the rest.
         /// </summary>
-        public static void UpdateAll()
+        public static void UpdateGuideLabels()
         {
             UIGame uiGame = UIRoot.instance != null ? UIRoot.instance.uiGame : null;
             if (uiGame == null || uiGame.spaceGuide == null || uiGame.spaceGuide.entryPrefab == null) return;
@@ -59,6 +59,6 @@ namespace PelleRex.Starport.Starmap
             if (station != null && station.SpaceLabel != null) { station.SpaceLabel._Destroy(); station.SpaceLabel = null; }
         }
 
-        public static void Remove(StarportPlanet station) { Destroy(station); }
+        public static void RemoveGuideLabel(StarportPlanet station) { Destroy(station); }
     }
 }

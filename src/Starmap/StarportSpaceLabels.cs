@@ -4,21 +4,34 @@ using UnityEngine;
 namespace PelleRex.Starport.Starmap
 {
     // Floating label above each star port in the starmap; shown in the cluster view only.
-    public static class StarportSpaceLabels
+    public static partial class StarportSpaceLabels
     {
         private static int lastGpuResetVersion;
 
+        // Runs both parts: the cluster-view labels here and the in-space guide labels in the .2 part.
+        public static void UpdateAll()
+        {
+            UpdateClusterLabels();
+            UpdateGuideLabels();
+        }
+
         public static void Remove(StarportPlanet station)
+        {
+            RemoveClusterLabel(station);
+            RemoveGuideLabel(station);
+        }
+
+        public static void RemoveClusterLabel(StarportPlanet station)
         {
             if (station == null)
             {
                 return;
             }
 
-            if (station.SpaceLabel != null)
+            if (station.ClusterLabel != null)
             {
-                Object.Destroy(station.SpaceLabel.root);
-                station.SpaceLabel = null;
+                Object.Destroy(station.ClusterLabel.root);
+                station.ClusterLabel = null;
             }
 
             station.SpaceLabelAstroCursor = -1;
@@ -28,11 +41,11 @@ namespace PelleRex.Starport.Starmap
         {
             for (int i = 0; i < StarportManager.Starports.Count; i++)
             {
-                Remove(StarportManager.Starports[i]);
+                RemoveClusterLabel(StarportManager.Starports[i]);
             }
         }
 
-        public static void UpdateAll()
+        public static void UpdateClusterLabels()
         {
             int resetVersion = StarportManager.GpuResetVersion;
             bool rebuiltLabels = lastGpuResetVersion != resetVersion;
@@ -56,17 +69,17 @@ namespace PelleRex.Starport.Starmap
 
                 if (!atCluster)
                 {
-                    if (station.SpaceLabel != null)
+                    if (station.ClusterLabel != null)
                     {
-                        station.SpaceLabel.SetVisible(false);
+                        station.ClusterLabel.SetVisible(false);
                     }
 
                     continue;
                 }
 
-                if (station.SpaceLabel == null)
+                if (station.ClusterLabel == null)
                 {
-                    station.SpaceLabel = SpaceLabel.Create("INFO_FONT_STYLE_2", StarportManager.StationDisplayName(station));
+                    station.ClusterLabel = SpaceLabel.Create("INFO_FONT_STYLE_2", StarportManager.StationDisplayName(station));
                     station.SpaceLabelAstroCursor = -1;
                 }
 
@@ -78,21 +91,21 @@ namespace PelleRex.Starport.Starmap
                     Quaternion rha = station.Planet != null ? station.Planet.runtimeOrbitRotation : Quaternion.identity;
                     Quaternion right = station.Star.runtimeRotation * rha;
                     Vector3 p = station.Star.position + right * vector;
-                    station.SpaceLabel.Setup(1f, 15f, p);
+                    station.ClusterLabel.Setup(1f, 15f, p);
                 }
 
-                bool starFacing = Vector3.Dot(starmap.mainCamera.transform.forward, station.SpaceLabel.transform.position - station.Star.position) > 0f;
+                bool starFacing = Vector3.Dot(starmap.mainCamera.transform.forward, station.ClusterLabel.transform.position - station.Star.position) > 0f;
                 StarNebulaVisibility.LabelState labelState = StarNebulaVisibility.NodeLabelState(station.Star, starFacing);
                 bool visible = labelState != StarNebulaVisibility.LabelState.Hidden;
-                Matrix4x4 localToWorldMatrix = station.SpaceLabel != null && station.SpaceLabel.transform.parent != null
-                    ? station.SpaceLabel.transform.parent.localToWorldMatrix
+                Matrix4x4 localToWorldMatrix = station.ClusterLabel != null && station.ClusterLabel.transform.parent != null
+                    ? station.ClusterLabel.transform.parent.localToWorldMatrix
                     : Matrix4x4.identity;
-                station.SpaceLabel.SetStarmapOverlayFrame(Camera.main, localToWorldMatrix);
+                station.ClusterLabel.SetStarmapOverlayFrame(Camera.main, localToWorldMatrix);
 
-                if (station.SpaceLabel != null)
+                if (station.ClusterLabel != null)
                 {
-                    station.SpaceLabel.SetExternalAlpha(labelState == StarNebulaVisibility.LabelState.Greyed ? 0.22f : 1f);
-                    station.SpaceLabel.SetVisible(visible);
+                    station.ClusterLabel.SetExternalAlpha(labelState == StarNebulaVisibility.LabelState.Greyed ? 0.22f : 1f);
+                    station.ClusterLabel.SetVisible(visible);
                 }
             }
         }
