@@ -171,12 +171,14 @@ namespace Host
         }
 
         /// <summary>
-        /// build click|path|addon|inserter itemId x y z (a point in the local planet's frame), or build release.
+        /// build click|path|addon|inserter itemId x y z (a point in the local planet's frame), build to x y z
+        /// (drags the held tool's cursor there), or build release.
         /// </summary>
         private void Build(string[] args)
         {
             PlayerAction_Build action = GameMain.mainPlayer.controller.actionBuild;
             if (args[1] == "release") { action.ReleaseTool(); return; }
+            if (args[1] == "to") { action.MoveCursor(new Vector3(Float(args, 2), Float(args, 3), Float(args, 4))); return; }
             ItemProto item = LDB.items.Select(Int(args, 2));
             if (item == null) throw new InvalidOperationException("no item " + args[2]);
             action.HoldTool(args[1], item, new Vector3(Float(args, 3), Float(args, 4), Float(args, 5)));

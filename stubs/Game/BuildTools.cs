@@ -239,7 +239,7 @@ public class BuildTool_Path : BuildTool
     }
 }
 
-// An add-on placed on a belt: each preview looks for the belts under its area.
+// An add-on at the snapped ground point: each preview looks for the belts within its area.
 public class BuildTool_Addon : BuildTool
 {
     public const int previewCapacity = 8;
@@ -265,7 +265,7 @@ public class BuildTool_Addon : BuildTool
         UpdateRaycast();
         buildPreviews.Clear();
         if (!castGround || handPrefabDesc == null) { ShowConditions(); return; }
-        AddPreview(cursorTarget);
+        AddPreview(castGroundPosSnapped);
         for (int i = 0; i < buildPreviews.Count; i++)
         {
             if (castObjectId != 0) FindPotentialBeltStrict(i);

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-// Orbits the viewed planet at dist, easing toward distWanted.
+// Orbits the viewed planet at dist, easing toward distWanted (set from planetRadius on reset).
 public class PlanetPoser : MonoBehaviour
 {
     public PlanetData planet;
@@ -25,7 +25,6 @@ public class PlanetPoser : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Calculate()
     {
-        distWanted = Mathf.Clamp(distWanted, planetRadius * 1.5f, planetRadius * 8f);
         dist = Mathf.Lerp(dist, distWanted, 0.2f);
         Vector3 center = Maths.QInvRotateLF(GameMain.data.relativeRot, planet.uPosition - GameMain.data.relativePos);
         Vector3 position = center + Quaternion.Euler(pitch, yaw, 0f) * new Vector3(0f, 0f, -dist);

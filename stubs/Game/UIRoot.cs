@@ -13,10 +13,15 @@ public class UIRoot : MonoBehaviour
     public static UIRoot instance;
     public UIGame uiGame;
 
-    // Builds the UI once: the main camera and UIGame filling the screen with its windows.
+    // Builds the UI once: the main camera and UIGame filling the screen with its windows; a new game finds them closed.
     public static UIRoot Create()
     {
-        if (instance != null) return instance;
+        if (instance != null)
+        {
+            instance.uiGame.CloseStarmap();
+            instance.uiGame.ClosePlanetDetail();
+            return instance;
+        }
         GameObject cameraObject = new GameObject("Main Camera", typeof(Camera));
         cameraObject.tag = "MainCamera";
         Camera camera = cameraObject.GetComponent<Camera>();

@@ -16,7 +16,7 @@ public class UISpaceGuide : ManualBehaviour
     public RectTransform rectTrans;
 }
 
-// One label: the object's name, placed on screen over its camera-relative position.
+// One label: the object's name, placed on screen over its camera-relative position when in front of the camera.
 public class UISpaceGuideEntry : ManualBehaviour
 {
     public UISpaceGuide parent;
@@ -53,6 +53,6 @@ public class UISpaceGuideEntry : ManualBehaviour
         Camera camera = GameCamera.main;
         if (camera == null) return;
         Vector3 screen = camera.WorldToScreenPoint(pos);
-        ((RectTransform)transform).anchoredPosition = new Vector2(screen.x, screen.y);
+        if (screen.z > 0f) ((RectTransform)transform).anchoredPosition = new Vector2(screen.x, screen.y);
     }
 }
