@@ -1243,6 +1243,7 @@ namespace PelleRex.Starport
 						continue;
 					}
 
+					StarportSpaceLabels.Remove(station);
 					if (station.Deck != null)
 					{
 						station.Deck.SetActive(false);
@@ -1297,6 +1298,7 @@ namespace PelleRex.Starport
 			if (Instance != null)
 			{
 				Instance.Selected = null;
+				Instance.nextStationCleanupTick = 0L;
 			}
 
 			sequenceCounter = 0;
@@ -1639,7 +1641,7 @@ namespace PelleRex.Starport
 			float bestDist = float.MaxValue;
 			for (int i = 2; i <= 250; i++)
 			{
-				float orbit = (float)i * 0.1f;
+				float orbit = i / 10f;
 				string reason;
 				if (IsOrbitFree(star, orbit, out reason))
 				{

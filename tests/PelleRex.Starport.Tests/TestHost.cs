@@ -53,13 +53,14 @@ namespace PelleRex.Starport.Tests
         }
 
         /// <summary>
-        /// Launches a starport from the panel (double click) and waits for the ship to arrive.
+        /// Launches a starport from the panel (double click) and waits for the ship to arrive. The
+        /// panel outlives a new game, so the orbit is always typed (0 = a free orbit).
         /// </summary>
-        public static StarportPlanet LaunchStation(string name = null, string orbit = null)
+        public static StarportPlanet LaunchStation(string name = null, string orbit = "0")
         {
             OpenPanel();
             if (name != null) Run("type Name " + name);
-            if (orbit != null) Run("type Orbit " + orbit);
+            Run("type Orbit " + orbit);
             int before = StarportManager.Starports.Count;
             Run("click LaunchStarport", "click LaunchStarport");
             for (int i = 0; i < 200 && StarportManager.Deployments.Count > 0; i++) session.Frames(30);
