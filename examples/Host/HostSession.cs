@@ -150,6 +150,7 @@ namespace Host
             UIGame game = UIRoot.instance.uiGame;
             if (args[1] == "close") { game.CloseStarmap(); return; }
             game.OpenStarmap(args.Length > 2 ? StarById(Int(args, 2)) : GameMain.localStar);
+            if (args[1] == "cluster") game.starmap.SetViewStar(null);
         }
 
         private void Detail(string[] args)

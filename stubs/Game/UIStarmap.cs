@@ -6,6 +6,7 @@ using UnityEngine;
 public class UIStarmap : ManualBehaviour
 {
     public const double viewScale = 1.0 / 4000.0;   // 1 AU = 10 starmap units
+    public const float ClusterViewDistance = 60f;
 
     public UIStarmapPlanet planetUIPrefab;
     public UIStarmapPlanet[] planetUIs = new UIStarmapPlanet[0];
@@ -24,7 +25,15 @@ public class UIStarmap : ManualBehaviour
         focusPlanet = null;
         ClearPlanetUIs();
         galaxyGroup.SetActive(star == null);
-        if (star == null) return;
+        if (star == null)
+        {
+            // The cluster view: the camera steps back from the middle of the stars, looking along +z.
+            Vector3 middle = Vector3.zero;
+            foreach (StarData s in GameMain.galaxy.stars) middle += s.position / GameMain.galaxy.stars.Length;
+            mainCamera.transform.position = middle + new Vector3(0f, 0f, -ClusterViewDistance);
+            mainCamera.transform.rotation = Quaternion.identity;
+            return;
+        }
         planetUIs = new UIStarmapPlanet[star.planetCount];
         for (int i = 0; i < star.planetCount; i++)
         {

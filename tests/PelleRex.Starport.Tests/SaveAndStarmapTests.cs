@@ -160,12 +160,11 @@ namespace PelleRex.Starport.Tests
             Transform camera = Camera.main.transform;
             try
             {
-                TestHost.Run("starmap open");
-                Map.SetViewStar(null);
-                // The player's view of the cluster: from in front of the first star, then from below it.
+                TestHost.Run("starmap cluster");
+                Assert.Contains("Text: " + station.Label, TestHost.Screen());
+                // From in front of the first star, then from below it, then looking away.
                 camera.position = new Vector3(0f, 0f, -10f);
                 TestHost.Run("wait 1");
-                Assert.Contains("Text: " + station.Label, TestHost.Screen());
                 Assert.Equal(1f, station.ClusterLabel.text.color.a);
                 camera.rotation = Quaternion.Euler(-30f, 0f, 0f);
                 TestHost.Run("wait 1");
@@ -175,8 +174,7 @@ namespace PelleRex.Starport.Tests
                 TestHost.Run("wait 1");
                 Assert.False(station.ClusterLabel.root.activeSelf);
                 camera.rotation = Quaternion.identity;
-                Map.SetViewStar(station.Star);
-                TestHost.Run("wait 1");
+                TestHost.Run("starmap open " + station.Star.id);
                 Assert.False(station.ClusterLabel.root.activeSelf);
             }
             finally

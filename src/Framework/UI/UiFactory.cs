@@ -29,6 +29,16 @@ namespace PelleRex.Framework.UI
             return rt;
         }
 
+        // A coloured rectangle carrying one widget component.
+        private static GameObject MakeBox(string name, Transform parent, float x, float y, float width, float height, Color color, System.Type widget)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image), widget);
+            go.transform.SetParent(parent, false);
+            Place((RectTransform)go.transform, x, y, width, height);
+            go.GetComponent<Image>().color = color;
+            return go;
+        }
+
         public static Text MakeText(string name, Transform parent, float x, float y, float width, float height, int fontSize = 14, TextAnchor alignment = TextAnchor.MiddleLeft)
         {
             GameObject go = new GameObject(name, typeof(RectTransform), typeof(Text));
@@ -49,13 +59,9 @@ namespace PelleRex.Framework.UI
         /// </summary>
         public static Text MakeButton(string name, Transform parent, float x, float y, float width, float height, string label, UnityAction onClick)
         {
-            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
-            go.transform.SetParent(parent, false);
-            Place((RectTransform)go.transform, x, y, width, height);
-            Image background = go.GetComponent<Image>();
-            background.color = ButtonColor;
+            GameObject go = MakeBox(name, parent, x, y, width, height, ButtonColor, typeof(Button));
             Button button = go.GetComponent<Button>();
-            button.targetGraphic = background;
+            button.targetGraphic = go.GetComponent<Image>();
             if (onClick != null) { button.onClick.AddListener(onClick); }
             Text text = MakeText("Label", go.transform, 0f, 0f, width, height, 13, TextAnchor.MiddleCenter);
             text.text = label;
@@ -64,11 +70,7 @@ namespace PelleRex.Framework.UI
 
         public static InputField MakeInputField(string name, Transform parent, float x, float y, float width, float height, string placeholder, int fontSize)
         {
-            GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(InputField));
-            go.transform.SetParent(parent, false);
-            Place((RectTransform)go.transform, x, y, width, height);
-            Image background = go.GetComponent<Image>();
-            background.color = InputColor;
+            GameObject go = MakeBox(name, parent, x, y, width, height, InputColor, typeof(InputField));
             Text text = MakeText("Text", go.transform, 6f, 0f, width - 12f, height, fontSize);
             text.supportRichText = false;
             Text hint = MakeText("Placeholder", go.transform, 6f, 0f, width - 12f, height, fontSize);
@@ -76,7 +78,7 @@ namespace PelleRex.Framework.UI
             hint.fontStyle = FontStyle.Italic;
             hint.color = new Color(0.55f, 0.6f, 0.66f, 1f);
             InputField input = go.GetComponent<InputField>();
-            input.targetGraphic = background;
+            input.targetGraphic = go.GetComponent<Image>();
             input.textComponent = text;
             input.placeholder = hint;
             return input;
