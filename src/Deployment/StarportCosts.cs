@@ -8,7 +8,7 @@ namespace PelleRex.Starport.Deployment
     public static class StarportCosts
     {
         // 物品 id 与 1× 数量：钢材、钛合金、框架材料、处理器。
-        private static readonly int[,] BaseBill = { { 1103, 200 }, { 1106, 100 }, { 1125, 40 }, { 1303, 30 } };
+        private static readonly int[,] BaseBill = { { 1102, 200 }, { 1103, 100 }, { 1104, 40 }, { 1105, 30 } };
 
         private static int CountFor(int index, double multiplier)
         {

@@ -39,7 +39,7 @@ public class GameMain
         player.planetId = birth.id;
         player.mecha.warpStorage.AddItem(1210, 20, 0, out _);
         player.package.AddItem(1608, 10, 0, out _);
-        foreach (int item in new[] { 1103, 1106, 1125, 1303 }) player.package.AddItem(item, 1000, 0, out _);
+        foreach (int item in new[] { 1102, 1103, 1104, 1105 }) player.package.AddItem(item, 1000, 0, out _);
         if (instance == null) instance = new GameMain();
         instance.Start();
     }

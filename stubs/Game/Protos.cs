@@ -75,17 +75,17 @@ public static class LDB
         items = new ProtoSet<ItemProto>();
         items.Init(new[]
         {
-            Item(1101, "铁块", 100), Item(1103, "钢材", 100), Item(1106, "钛合金", 100), Item(1125, "框架材料", 50), Item(1303, "处理器", 100),
+            Item(1101, "铁块", 100), Item(1102, "钢材", 100), Item(1103, "钛合金", 100), Item(1104, "框架材料", 50), Item(1105, "处理器", 100),
             Item(1210, "空间翘曲器", 20),
             Item(1608, "反物质胶囊", 20, EAmmoType.Plasma, new PrefabDesc()),
-            Item(2001, "传送带", 300, desc: new PrefabDesc { modelIndex = 35, isBelt = true }),
-            Item(2011, "分拣器", 50, desc: new PrefabDesc { modelIndex = 41, isInserter = true }),
-            Item(2020, "流速监测器", 20, desc: new PrefabDesc { modelIndex = 208, isMonitor = true, addonType = EAddonType.Belt }),
-            Item(2313, "喷涂机", 50, desc: new PrefabDesc { modelIndex = 120, addonType = EAddonType.Belt, workEnergyPerTick = 1500, idleEnergyPerTick = 100 }),
-            Item(2201, "电力感应塔", 50, desc: new PrefabDesc { modelIndex = 44, isPowerNode = true, powerConnectDistance = 12.5f, powerCoverRadius = 10.5f }),
-            Item(2205, "太阳能板", 50, desc: new PrefabDesc { modelIndex = 55, photovoltaic = true, genEnergyPerTick = 6000 }),
-            Item(3006, "电浆炮塔", 50, desc: new PrefabDesc { modelIndex = 374, turretType = ETurretType.Plasma, turretMaxAttackRange = 5000f, turretSpaceAttackRange = 6000f, turretDamage = 1200, turretVSCaps = 2, workEnergyPerTick = 200000, idleEnergyPerTick = 5000 }),
-            Item(3008, "护盾发生器", 20, desc: new PrefabDesc { modelIndex = 402, fieldGenEnergyCapacity = 1200000000L, workEnergyPerTick = 250000, idleEnergyPerTick = 15000 }),
+            Item(2101, "传送带", 300, desc: new PrefabDesc { modelIndex = 1, isBelt = true }),
+            Item(2102, "分拣器", 50, desc: new PrefabDesc { modelIndex = 2, isInserter = true }),
+            Item(2103, "流速监测器", 20, desc: new PrefabDesc { modelIndex = 3, isMonitor = true, addonType = EAddonType.Belt }),
+            Item(2104, "喷涂机", 50, desc: new PrefabDesc { modelIndex = 4, addonType = EAddonType.Belt, workEnergyPerTick = 1500, idleEnergyPerTick = 100 }),
+            Item(2105, "电力感应塔", 50, desc: new PrefabDesc { modelIndex = 5, isPowerNode = true, powerConnectDistance = 12.5f, powerCoverRadius = 10.5f }),
+            Item(2106, "太阳能板", 50, desc: new PrefabDesc { modelIndex = 6, photovoltaic = true, genEnergyPerTick = 6000 }),
+            Item(2107, "电浆炮塔", 50, desc: new PrefabDesc { modelIndex = 7, turretType = ETurretType.Plasma, turretMaxAttackRange = 5000f, turretSpaceAttackRange = 6000f, turretDamage = 1200, turretVSCaps = 2, workEnergyPerTick = 200000, idleEnergyPerTick = 5000 }),
+            Item(2108, "护盾发生器", 20, desc: new PrefabDesc { modelIndex = 8, fieldGenEnergyCapacity = 1200000000L, workEnergyPerTick = 250000, idleEnergyPerTick = 15000 }),
             Item(5002, "运输船", 50, desc: new PrefabDesc())
         });
         themes = new ProtoSet<ThemeProto>();

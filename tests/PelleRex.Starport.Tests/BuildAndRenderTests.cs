@@ -91,7 +91,7 @@ namespace PelleRex.Starport.Tests
         public void J21_ClickToolOnDeck_SnapsToDeckGridAndShowsIt()
         {
             StarportPlanet station = OnStation();
-            BuildTool tool = Hold("click", 2205, OnDeck(station, 3f, 3.1f, -2.2f));
+            BuildTool tool = Hold("click", 2106, OnDeck(station, 3f, 3.1f, -2.2f));
             AssertNear(new Vector3(0f, 2 * Grid, -2 * Grid), DeckLocal(station, tool.castGroundPosSnapped));
             AssertNear(new Vector3(0f, 4 * Grid, -2 * Grid), DeckLocal(station, station.Planet.aux.Snap(OnDeck(station, 3f, 4.1f, -2.2f), true, 2)));
             Assert.True(station.DeckGrid.activeSelf);
@@ -105,7 +105,7 @@ namespace PelleRex.Starport.Tests
         {
             StarportPlanet station = OnStation();
             // A belt drag: z first, then y, rising from 12 m above the deck to the 80 m ceiling.
-            BuildTool_Path path = (BuildTool_Path)Hold("path", 2001, OnDeck(station, 12.2f, 0.2f, -4.1f));
+            BuildTool_Path path = (BuildTool_Path)Hold("path", 2101, OnDeck(station, 12.2f, 0.2f, -4.1f));
             MoveCursor(OnDeck(station, 95f, 5.5f, 3.9f));
             AssertNear(new Vector3(80f, 4 * Grid, 4f), DeckLocal(station, path.castGroundPosSnapped));
             Assert.Equal(11, path.pathPointCount);
@@ -127,12 +127,12 @@ namespace PelleRex.Starport.Tests
         {
             StarportPlanet station = OnStation();
             PlanetFactory factory = station.Planet.factory;
-            int belt = AddBuilding(factory, 2001, OnDeck(station, 0f, 4f, 4f));
-            int node = AddBuilding(factory, 2201, OnDeck(station, 0f, 4f, 1.8f));
-            int offGridBelt = AddBuilding(factory, 2001, OnDeck(station, 0f, -4f, 0.6f));
+            int belt = AddBuilding(factory, 2101, OnDeck(station, 0f, 4f, 4f));
+            int node = AddBuilding(factory, 2105, OnDeck(station, 0f, 4f, 1.8f));
+            int offGridBelt = AddBuilding(factory, 2101, OnDeck(station, 0f, -4f, 0.6f));
 
             // A belt within 2.5 m of the snapped cursor is the add-on's target and candidate; 2.67 m off there is none.
-            BuildTool addon = Hold("addon", 2313, OnDeck(station, 0f, 4f, 5.9f));
+            BuildTool addon = Hold("addon", 2104, OnDeck(station, 0f, 4f, 5.9f));
             Assert.Equal(belt, addon.castObjectId);
             Assert.Equal(factory.entityPool[belt].pos, addon.cursorTarget);
             Assert.Equal((EBuildCondition.Ok, belt), Preview(addon));
@@ -140,14 +140,14 @@ namespace PelleRex.Starport.Tests
             Assert.Equal((0, EBuildCondition.NeedBelt), (addon.castObjectId, Preview(addon).Item1));
 
             // An inserter from a belt may be 0.9 m long; shorter, or with no belt at either end, it stays too close.
-            BuildTool inserter = Hold("inserter", 2011, factory.entityPool[belt].pos);
+            BuildTool inserter = Hold("inserter", 2102, factory.entityPool[belt].pos);
             MoveCursor(OnDeck(station, 0f, 4f, 5.4f));
             Assert.Equal(EBuildCondition.Ok, Preview(inserter).Item1);
             Assert.Equal("点击鼠标建造", Action.model.cursorText);
-            inserter = Hold("inserter", 2011, factory.entityPool[offGridBelt].pos);
+            inserter = Hold("inserter", 2102, factory.entityPool[offGridBelt].pos);
             MoveCursor(OnDeck(station, 0f, -4f, -0.5f));
             Assert.Equal(EBuildCondition.TooClose, Preview(inserter).Item1);
-            inserter = Hold("inserter", 2011, factory.entityPool[node].pos);
+            inserter = Hold("inserter", 2102, factory.entityPool[node].pos);
             MoveCursor(OnDeck(station, 0f, 2.6f, 1.8f));
             Assert.Equal(EBuildCondition.TooClose, Preview(inserter).Item1);
         }
@@ -233,13 +233,13 @@ namespace PelleRex.Starport.Tests
 
             Vector3 site = new Vector3(200f, 60f, 40f);
             Vector3 north = Vector3.Cross(Vector3.Cross(site.normalized, Vector3.up), site.normalized).normalized;
-            int belt = AddBuilding(factory, 2001, home.aux.Snap(site, true));
+            int belt = AddBuilding(factory, 2101, home.aux.Snap(site, true));
             Vector3 beside = factory.entityPool[belt].pos + north * 1.9f;
-            BuildTool click = Hold("click", 2205, beside);
+            BuildTool click = Hold("click", 2106, beside);
             Assert.Equal(home.realRadius + 0.2f, click.castGroundPosSnapped.magnitude, 3);
             Assert.True(UIRoot.instance.uiGame.buildingGrid.gridRenderer.enabled);
-            Assert.Equal(EBuildCondition.NeedBelt, Preview(Hold("addon", 2313, beside)).Item1);
-            BuildTool inserter = Hold("inserter", 2011, factory.entityPool[belt].pos);
+            Assert.Equal(EBuildCondition.NeedBelt, Preview(Hold("addon", 2104, beside)).Item1);
+            BuildTool inserter = Hold("inserter", 2102, factory.entityPool[belt].pos);
             MoveCursor(beside);
             Assert.Equal(EBuildCondition.TooClose, Preview(inserter).Item1);
             TestHost.Run("build release");

@@ -11,7 +11,7 @@ namespace PelleRex.Starport.Tests
     /// </summary>
     public class DeploymentTests
     {
-        private static readonly int[] Bill = { 1103, 1106, 1125, 1303 };
+        private static readonly int[] Bill = { 1102, 1103, 1104, 1105 };
 
         private static int[] Materials() => Bill.Select(id => GameMain.mainPlayer.package.GetItemCount(id)).ToArray();
 
@@ -106,7 +106,7 @@ namespace PelleRex.Starport.Tests
         {
             TestHost.NewGame();
             StarportPlanet source = TestHost.LaunchStation(null, "1");
-            GameMain.mainPlayer.package.TakeItem(1303, GameMain.mainPlayer.package.GetItemCount(1303) - 2, out _);
+            GameMain.mainPlayer.package.TakeItem(1105, GameMain.mainPlayer.package.GetItemCount(1105) - 2, out _);
             int[] materials = Materials();
             int warpers = Warpers();
             Launch("LaunchSubstation", "2");
@@ -243,7 +243,7 @@ namespace PelleRex.Starport.Tests
         {
             TestHost.NewGame();
             StarportPlanet station = TestHost.LaunchStation(null, "1");
-            GameMain.mainPlayer.package.TakeItem(1125, GameMain.mainPlayer.package.GetItemCount(1125) - 10, out _);
+            GameMain.mainPlayer.package.TakeItem(1104, GameMain.mainPlayer.package.GetItemCount(1104) - 10, out _);
             int[] before = Materials();
             TestHost.Run("click Upgrade", "click Upgrade");
             Assert.Contains("notice: 升级资源不足：框架材料 10/20", TestHost.Screen());

@@ -169,8 +169,8 @@ namespace PelleRex.Starport.Tests
         public void J09_StationList_GroupsByStarPagesSelectsAndShowsStatus()
         {
             TestHost.NewGame();
-            GameMain.mainPlayer.package.AddItem(1103, 2000, 0, out _);
-            GameMain.mainPlayer.package.AddItem(1106, 500, 0, out _);
+            GameMain.mainPlayer.package.AddItem(1102, 2000, 0, out _);
+            GameMain.mainPlayer.package.AddItem(1103, 500, 0, out _);
             TestHost.OpenPanel();
             Launch(8);
             Assert.Equal(8, StarportManager.Starports.Count);

@@ -82,13 +82,13 @@ namespace PelleRex.Starport.Tests
             TestHost.NewGame();
             StarportPlanet station = TestHost.LaunchStation(null, "0");
             TestHost.TeleportToSelected();
-            int steel = Me.package.GetItemCount(1103);
+            int steel = Me.package.GetItemCount(1102);
 
             DoubleClick("Upgrade");
 
             Assert.Equal(2, station.Level);
             Assert.Equal(100f, station.DeckHalf);
-            Assert.Equal(steel - 100, Me.package.GetItemCount(1103));
+            Assert.Equal(steel - 100, Me.package.GetItemCount(1102));
             Assert.Contains("储能上限 32 GJ", TestHost.Screen());
             PlanetFactory f = station.Planet.factory;
             Assert.Equal(2, station.PlasmaTurrets.Count(id => f.entityPool[id].id == id && f.entityPool[id].turretId > 0));
@@ -111,10 +111,10 @@ namespace PelleRex.Starport.Tests
             }
             Assert.Equal(7, station.Level);
             Assert.Equal(new[] { 100f, 150f, 150f, 150f, 150f, 150f }, halves);
-            int steel = Me.package.GetItemCount(1103);
+            int steel = Me.package.GetItemCount(1102);
             DoubleClick("Upgrade");
             Assert.Equal(7, station.Level);
-            Assert.Equal(steel, Me.package.GetItemCount(1103));
+            Assert.Equal(steel, Me.package.GetItemCount(1102));
             Assert.Contains("已是最高等级 L7", TestHost.Screen());
 
             StarportPlanet sub = LaunchSubstation("2");
