@@ -134,7 +134,6 @@ namespace Host
             Vector2 delta = new Vector2(Float(args, 2), Float(args, 3));
             GameObject target = args.Length > 4 ? FindObject(args[4]) : null;
             PointerEventData data = new PointerEventData(EventSystem.current) { delta = delta, button = (PointerEventData.InputButton)button };
-            if (target != null) foreach (IBeginDragHandler handler in target.GetComponents<IBeginDragHandler>()) handler.OnBeginDrag(data);
             Input.SetMouseButton(button, true);
             Input.MoveMouse(delta);
             if (target != null) foreach (IDragHandler handler in target.GetComponents<IDragHandler>()) handler.OnDrag(data);

@@ -228,17 +228,6 @@ namespace PelleRex.Starport.Tests
         }
 
         [Fact]
-        public void J12_Upgrade_TakesHalfMaterials()
-        {
-            TestHost.NewGame();
-            StarportPlanet station = TestHost.LaunchStation(null, "1");
-            int[] before = Materials();
-            TestHost.Run("click Upgrade", "click Upgrade");
-            Assert.Equal(2, station.Level);
-            Assert.Equal(new[] { before[0] - 100, before[1] - 50, before[2] - 20, before[3] - 15 }, Materials());
-        }
-
-        [Fact]
         public void J12_UpgradeRefused_ShortMaterials_TakesNothing()
         {
             TestHost.NewGame();

@@ -24,7 +24,6 @@ namespace PelleRex.Framework.Save
     public static class ModSave
     {
         public const string Extension = ".modsave";
-        private const int Magic = 0x56534D50;
         public static Action<string> LogInfo;
         public static Action<string> LogWarn;
         private static readonly Dictionary<string, List<IModSaveChunk>> Chunks = new Dictionary<string, List<IModSaveChunk>>();
@@ -33,8 +32,6 @@ namespace PelleRex.Framework.Save
         {
             List<IModSaveChunk> list;
             if (!Chunks.TryGetValue(ns, out list)) { list = new List<IModSaveChunk>(); Chunks[ns] = list; }
-            // A chunk registered again under the same id replaces the earlier one.
-            list.RemoveAll(c => c.Id == chunk.Id);
             list.Add(chunk);
         }
 
@@ -44,16 +41,12 @@ namespace PelleRex.Framework.Save
         }
 
         /// <summary>
-        /// Writes every registered chunk of every namespace; a temporary file is moved into place
-        /// only when all of them were written.
+        /// Writes every registered chunk of every namespace.
         /// </summary>
         internal static void WriteForSaveName(string saveName)
         {
-            string path = SidecarPath(saveName);
-            string temp = path + ".tmp";
-            using (BinaryWriter writer = new BinaryWriter(File.Create(temp)))
+            using (BinaryWriter writer = new BinaryWriter(File.Create(SidecarPath(saveName))))
             {
-                writer.Write(Magic);
                 writer.Write(Chunks.Count);
                 foreach (KeyValuePair<string, List<IModSaveChunk>> entry in Chunks)
                 {
@@ -73,7 +66,6 @@ namespace PelleRex.Framework.Save
                     }
                 }
             }
-            File.Move(temp, path, true);
         }
 
         /// <summary>
@@ -90,7 +82,6 @@ namespace PelleRex.Framework.Save
             {
                 using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
                 {
-                    if (reader.ReadInt32() != Magic) throw new InvalidDataException("旁车文件格式不对：" + path);
                     int spaces = reader.ReadInt32();
                     for (int i = 0; i < spaces; i++)
                     {
@@ -128,18 +119,10 @@ namespace PelleRex.Framework.Save
     {
         public static bool Install()
         {
-            try
-            {
-                var target = AccessTools.Method(typeof(GameSave), "SaveCurrentGame", new[] { typeof(string) });
-                if (target == null) return false;
-                new Harmony("PelleRex.Framework.Save").Patch(target, postfix: new HarmonyMethod(typeof(SaveLifecycle), nameof(AfterSave)));
-                return true;
-            }
-            catch (Exception e)
-            {
-                ModSave.LogWarn?.Invoke("[ModSave] 存档钩子安装失败：" + e.Message);
-                return false;
-            }
+            var target = AccessTools.Method(typeof(GameSave), "SaveCurrentGame", new[] { typeof(string) });
+            if (target == null) return false;
+            new Harmony("PelleRex.Framework.Save").Patch(target, postfix: new HarmonyMethod(typeof(SaveLifecycle), nameof(AfterSave)));
+            return true;
         }
 
         private static void AfterSave(string saveName, bool __result)

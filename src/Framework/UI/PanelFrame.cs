@@ -62,14 +62,9 @@ namespace PelleRex.Framework.UI
     /// <summary>
     /// Drags its Target by the pointer movement and keeps it on screen.
     /// </summary>
-    public class UiDrag : MonoBehaviour, IBeginDragHandler, IDragHandler
+    public class UiDrag : MonoBehaviour, IDragHandler
     {
         public RectTransform Target;
-
-        public void OnBeginDrag(PointerEventData eventData)
-        {
-            if (Target != null) { Target.SetAsLastSibling(); }
-        }
 
         public void OnDrag(PointerEventData eventData)
         {
@@ -80,7 +75,6 @@ namespace PelleRex.Framework.UI
 
         /// <summary>
         /// Moves the window back inside its parent's area (the screen when the parent has no size).
-        /// A window larger than the area keeps its top-left corner inside.
         /// </summary>
         public static void KeepOnScreen(RectTransform rt)
         {
@@ -91,8 +85,8 @@ namespace PelleRex.Framework.UI
             float height = rt.sizeDelta.y * rt.localScale.y;
             float left = rt.anchorMin.x * area.x + rt.anchoredPosition.x - rt.pivot.x * width;
             float bottom = rt.anchorMin.y * area.y + rt.anchoredPosition.y - rt.pivot.y * height;
-            float dx = left < 0f || width > area.x ? -left : (left + width > area.x ? area.x - left - width : 0f);
-            float dy = bottom + height > area.y || height > area.y ? area.y - bottom - height : (bottom < 0f ? -bottom : 0f);
+            float dx = left < 0f ? -left : (left + width > area.x ? area.x - left - width : 0f);
+            float dy = bottom + height > area.y ? area.y - bottom - height : (bottom < 0f ? -bottom : 0f);
             rt.anchoredPosition += new Vector2(dx, dy);
         }
     }
