@@ -2073,6 +2073,7 @@ namespace PelleRex.Starport
 				GameMain.galaxy.NotifyAstroNameChange(station.Planet.id);
 			}
 
+			StarportSpaceLabels.RemoveClusterLabel(station);
 			StarportStarmap.RefreshOpen();
 		}
 

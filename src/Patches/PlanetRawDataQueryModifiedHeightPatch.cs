@@ -11,8 +11,8 @@ namespace PelleRex.Starport.Patches;
 [HarmonyPatch(typeof(PlanetRawData), nameof(PlanetRawData.QueryModifiedHeight))]
 internal static class PlanetRawDataQueryModifiedHeightPatch {
     /// <summary>
-    /// Only raw data owned by a station is replaced. rayDir is the deck's x axis, or world right
-    /// when there is no deck.
+    /// Only raw data owned by a station is replaced. rayDir points from the deck toward the
+    /// station's body: the deck's -x axis, or world right when there is no deck.
     /// </summary>
     private static bool Prefix(PlanetRawData __instance, Vector3 vpos, ref float __result) {
         foreach (StarportPlanet starport in StarportManager.Starports) {
@@ -22,7 +22,7 @@ internal static class PlanetRawDataQueryModifiedHeightPatch {
             Vector3 rayDir = Vector3.right;
             StarportPlanet station = StarportManager.Find(planet);
             if (station != null && station.Deck != null)
-                rayDir = station.Deck.transform.rotation * Vector3.right;
+                rayDir = -(station.Deck.transform.rotation * Vector3.right);
 
             float horiDist = Vector3.Dot(vpos, rayDir);
             float vposLen = vpos.magnitude;

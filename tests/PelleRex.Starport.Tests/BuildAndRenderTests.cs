@@ -206,11 +206,12 @@ namespace PelleRex.Starport.Tests
             Assert.NotNull(LDB.themes.Select(planet.theme));
             Assert.True(GameMain.gpuiManager.renderedCount > 0);
 
-            // Heights along the deck: 0.2 above it in front, the distance to its plane behind it.
+            // Heights along the deck: the distance to its plane on the deck side, 0.2 above the body behind it.
             Vector3 up = station.Deck.transform.rotation * Vector3.right;
             Vector3 side = station.Deck.transform.rotation * Vector3.up;
-            Assert.Equal(2000.2f, planet.data.QueryModifiedHeight(up * 3f), 2);
-            Assert.Equal(2000f * Mathf.Sqrt(2f), planet.data.QueryModifiedHeight(side - up), 1);
+            Assert.Equal(2000f, planet.data.QueryModifiedHeight(up * 3f), 2);
+            Assert.Equal(2000f * Mathf.Sqrt(2f), planet.data.QueryModifiedHeight(side + up), 1);
+            Assert.Equal(2000.2f, planet.data.QueryModifiedHeight(-up), 2);
 
             // A building killed on the station leaves no prebuild.
             int solar = station.SolarEntity;

@@ -199,10 +199,10 @@ namespace PelleRex.Starport.Tests
         {
             StarportPlanet s = OnStation();
             Vector3 up = s.Deck.transform.right;
-            Move("walk", new Vector3(0f, 0f, 30f));
-            TestHost.Session.Frames(300);
-            Assert.Equal(30f, Local(s).z, 0);
-            Assert.InRange(Height(s), -0.5f, 1f);
+            Move("walk", new Vector3(0f, 45f, 45f));
+            TestHost.Session.Frames(600);
+            Assert.Equal(45f, Local(s).z, 0);
+            Assert.Equal(0f, Height(s), 2);
             Assert.True((P.controller.localGravity + up * 9.8f).magnitude < 0.001f);
             P.transform.localRotation = Quaternion.Euler(0f, 0f, 40f);
             TestHost.Session.Frames(1);

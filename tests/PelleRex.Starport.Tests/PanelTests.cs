@@ -225,7 +225,9 @@ namespace PelleRex.Starport.Tests
             StarportPlanet station = TestHost.LaunchStation();
             int renamed = -1;
             GameMain.galaxy.onAstroNameChange += id => renamed = id;
-            TestHost.Run("type Name Alpha", "click Rename");
+            TestHost.Run("starmap cluster", "starmap close", "type Name Alpha", "click Rename", "starmap cluster");
+            Assert.Contains("Text: " + station.Label, TestHost.Screen());
+            TestHost.Run("starmap close");
             Assert.EndsWith("】Alpha", station.Label);
             Assert.Equal(station.Label, station.Planet.displayName);
             Assert.Equal(station.Label, GameMain.galaxy.PlanetById(station.Planet.id).displayName);
