@@ -18,17 +18,19 @@ namespace PelleRex.Starport.Persistence
         public string Label;
         public double EnergyGj;
         public int PlasmaAmmo, ParentAstroId;
+        public int SolarEntity = -1, ShieldEntity = -1;
+        public List<int> PlasmaTurrets = new List<int>();
     }
 
     /// <summary>
     /// Read must take fields in exactly the order Write emits them. Changing the layout needs a new
-    /// Version.
+    /// Version: version 2 adds each station's infrastructure entity ids.
     /// </summary>
     internal sealed class StarportChunk : IModSaveChunk
     {
         public const string ChunkId = "STAT";
         public string Id { get { return ChunkId; } }
-        public int Version { get { return 1; } }
+        public int Version { get { return 2; } }
         /// <summary>
         /// Counts live and retired stations, matching both lists that Write emits.
         /// </summary>
@@ -58,6 +60,10 @@ namespace PelleRex.Starport.Persistence
                 // Parent is stored by planet id, 0 for none, and relinked only after every station
                 // is restored.
                 writer.Write(station.Parent != null && station.Parent.Planet != null ? station.Parent.Planet.id : 0);
+                writer.Write(station.SolarEntity);
+                writer.Write(station.ShieldEntity);
+                writer.Write(station.PlasmaTurrets.Count);
+                for (int j = 0; j < station.PlasmaTurrets.Count; j++) writer.Write(station.PlasmaTurrets[j]);
             }
             // Retired planets are stored as id pairs, so they are rebuilt and retired again on
             // load.
@@ -79,13 +85,23 @@ namespace PelleRex.Starport.Persistence
             // The 10000 cap makes a corrupt count throw instead of reading a huge run of garbage.
             if (count < 0 || count > 10000) throw new System.IO.InvalidDataException("星港旁车站点数非法：" + count);
             for (int i = 0; i < count; i++)
-                list.Add(new StationMeta
+            {
+                StationMeta meta = new StationMeta
                 {
                     AstroId = reader.ReadInt32(), StarId = reader.ReadInt32(), Sequence = reader.ReadInt32(), Level = reader.ReadInt32(),
                     InfrastructureReady = reader.ReadBoolean(), IsSubstation = reader.ReadBoolean(), DeckHalf = reader.ReadSingle(),
                     OrbitRadiusAu = reader.ReadSingle(), OrbitPhase = reader.ReadSingle(), Label = reader.ReadString(),
                     EnergyGj = reader.ReadDouble(), PlasmaAmmo = reader.ReadInt32(), ParentAstroId = reader.ReadInt32()
-                });
+                };
+                // Version 1 kept no entity ids: such stations build their infrastructure anew.
+                if (version >= 2)
+                {
+                    meta.SolarEntity = reader.ReadInt32(); meta.ShieldEntity = reader.ReadInt32();
+                    int turrets = reader.ReadInt32();
+                    for (int j = 0; j < turrets; j++) meta.PlasmaTurrets.Add(reader.ReadInt32());
+                }
+                list.Add(meta);
+            }
             int retiredCount = reader.ReadInt32();
             if (retiredCount < 0 || retiredCount > 10000) throw new System.IO.InvalidDataException("星港旁车退役站数非法：" + retiredCount);
             for (int i = 0; i < retiredCount; i++)
@@ -185,6 +201,7 @@ namespace PelleRex.Starport.Persistence
                     StarportPlanet station;
                     if (!StarportPlanetFactory.AttachRuntime(planet, meta.Sequence, meta.DeckHalf, meta.Level, meta.EnergyGj, meta.PlasmaAmmo, meta.Label, out station)) continue;
                     station.IsSubstation = meta.IsSubstation; station.InfrastructureReady = meta.InfrastructureReady;
+                    station.SolarEntity = meta.SolarEntity; station.ShieldEntity = meta.ShieldEntity; station.PlasmaTurrets.AddRange(meta.PlasmaTurrets);
                     created.Add(new KeyValuePair<StationMeta, StarportPlanet>(meta, station));
                 }
                 // Parents are linked in a second pass because a parent may come after its child in

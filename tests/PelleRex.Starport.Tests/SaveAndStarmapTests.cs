@@ -57,9 +57,11 @@ namespace PelleRex.Starport.Tests
             Assert.True(ammo > 0);
             Assert.Same(alpha, beta.Parent);
             double energy = alpha.EnergyStoredGj;
+            var entities = (alpha.Planet.factory.entityCount, alpha.SolarEntity, alpha.ShieldEntity);
+            int[] turrets = alpha.PlasmaTurrets.ToArray();
             TestHost.Run("save j28");
             Assert.True(File.Exists(GameSave.SavePath("j28") + ".modsave"));
-            Assert.Contains("写入 PelleRex.Starport/STAT v1，3 条", TestHost.Log);
+            Assert.Contains("写入 PelleRex.Starport/STAT v2，3 条", TestHost.Log);
 
             TestHost.Run("newgame");
             Assert.Empty(StarportManager.Starports);
@@ -85,18 +87,36 @@ namespace PelleRex.Starport.Tests
             string screen = TestHost.Screen();
             Assert.Contains("Status: " + a.Label + "  L2", screen);
             Assert.Contains(b.Label.Replace("】", "】 | "), screen);
+
+            // The station keeps the infrastructure the game's save brought back, load after load.
+            for (int i = 0; i < 2; i++)
+            {
+                TestHost.Run("wait 600");
+                a = StarportManager.Starports.Single(s => s.Label == alpha.Label);
+                Assert.Equal(entities, (a.Planet.factory.entityCount, a.SolarEntity, a.ShieldEntity));
+                Assert.Equal(turrets, a.PlasmaTurrets);
+                TestHost.Run("load j28");
+            }
         }
 
         [Fact]
-        public void J28_SidecarWithBadStationCount_IsRefusedAndGameLoads()
+        public void J28_SidecarVersion1Loads_BadStationCountIsRefusedAndGameLoads()
         {
             TestHost.NewGame();
-            TestHost.LaunchStation("Alpha", "0");
+            string label = TestHost.LaunchStation("Alpha", "0").Label;
             TestHost.Run("save j28bad");
             string path = GameSave.SavePath("j28bad") + ".modsave";
-            byte[] bytes = File.ReadAllBytes(path);
+            byte[] saved = File.ReadAllBytes(path);
             // After the chunk id come its version, count and length; the station count opens its data.
-            int at = Encoding.ASCII.GetString(bytes).IndexOf("STAT", System.StringComparison.Ordinal) + 4 + 12;
+            int at = Encoding.ASCII.GetString(saved).IndexOf("STAT", System.StringComparison.Ordinal) + 4 + 12;
+            // Version 1 ends a station record before its entity ids (none built: -1, -1, no turrets).
+            byte[] bytes = saved.Take(saved.Length - 16).Concat(saved.Skip(saved.Length - 4)).ToArray();
+            System.BitConverter.GetBytes(1).CopyTo(bytes, at - 12);
+            System.BitConverter.GetBytes(System.BitConverter.ToInt32(saved, at - 4) - 12).CopyTo(bytes, at - 4);
+            File.WriteAllBytes(path, bytes);
+            TestHost.Run("load j28bad");
+            Assert.Equal(label, StarportManager.Starports.Single().Label);
+
             System.BitConverter.GetBytes(99999).CopyTo(bytes, at);
             File.WriteAllBytes(path, bytes);
 
