@@ -42,7 +42,7 @@ public struct SpaceLaserSweep : IPoolObject
         long rest = damage;
         if (atfAstroId > 0 && atfRayId > 0)
         {
-            PlanetATField field = skillSystem.astroFactories[atfAstroId].planetATField;
+            PlanetATField field = skillSystem.sector.galaxy.PlanetByAstroId(atfAstroId).factory.planetATField;
             if (field.rayTests[atfRayId].hit && field.energy > 0)
             {
                 rest = field.TakeDamage(damage);
@@ -112,7 +112,7 @@ public class SkillSystem
     // Damage to a building; one that runs out of hit points is destroyed.
     public void DamageEntity(int astroId, int entityId, int damage)
     {
-        PlanetFactory factory = astroId > 0 && astroId < astroFactories.Length ? astroFactories[astroId] : null;
+        PlanetFactory factory = sector.galaxy.PlanetByAstroId(astroId)?.factory;
         if (factory == null || entityId <= 0 || entityId >= factory.entityCursor || factory.entityPool[entityId].id != entityId) return;
         ref EntityData e = ref factory.entityPool[entityId];
         if (e.combatStatId == 0)

@@ -46,7 +46,7 @@ public class UISpaceGuideEntry : ManualBehaviour
         {
             forceRefresh = false;
             shownObjId = objId;
-            PlanetData planet = guideType == ESpaceGuideType.Planet && GameMain.galaxy != null ? GameMain.galaxy.PlanetById(objId) : null;
+            PlanetData planet = guideType == ESpaceGuideType.Planet && GameMain.galaxy != null ? GameMain.galaxy.PlanetByAstroId(objId) : null;
             if (nameText != null) nameText.text = planet != null ? planet.displayName : "";
         }
 
