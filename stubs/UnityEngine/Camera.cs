@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
         private float aspectOverride = -1f;
 
         public float aspect { get => aspectOverride > 0f ? aspectOverride : (float)pixelWidth / pixelHeight; set => aspectOverride = value; }

@@ -1,6 +1,4 @@
 // Stand-in for the game engine (UnityEngine): Component and Behaviour, the parts a GameObject is made of, written from how src/ and the other stand-ins call them.
-using System;
-
 namespace UnityEngine
 {
     public class Component : Object
@@ -10,14 +8,10 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-        public string tag { get => go?.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go != null && go.tag == t;
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
 
         internal override void DestroyNow()
         {

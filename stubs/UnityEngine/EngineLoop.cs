@@ -7,11 +7,9 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class EngineLoop
@@ -28,12 +26,10 @@ namespace UnityEngine
         // One frame: clock, Start, Update, coroutines, LateUpdate, OnGUI, deferred destroys, then one-frame input is cleared.
         public static void Step(float deltaTime)
         {
-            Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.frameCount++;
             Input.BeginFrame();
             InFrame = true;
             try

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold, Italic }
 
     public class GUIStyleState
     {
@@ -32,8 +32,6 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle label = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
-        public GUIStyle box = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.UpperCenter };
-        public GUIStyle button = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.MiddleCenter };
     }
 
     public static class GUI
@@ -41,15 +39,12 @@ namespace UnityEngine
         private static readonly List<string> labels = new List<string>();
 
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static Color color { get; set; } = Color.white;
 
-        // Stand-in only: the text of every label and box drawn in the last OnGUI pass.
+        // Stand-in only: the text of every label drawn in the last OnGUI pass.
         public static IReadOnlyList<string> FrameLabels => labels;
         internal static void BeginPass() => labels.Clear();
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => labels.Add(text);
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => labels.Add(text);
     }
 }

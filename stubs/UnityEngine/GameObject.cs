@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder }
 
     public sealed class GameObject : Object
     {
@@ -12,7 +12,6 @@ namespace UnityEngine
         private Transform transformComponent;
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -24,10 +23,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transformComponent.parent == null || transformComponent.parent.gameObject.activeInHierarchy);
 
@@ -98,7 +95,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -122,11 +118,6 @@ namespace UnityEngine
             foreach (Component c in go.components) if (c is T t) list.Add(t);
             foreach (Transform child in go.transformComponent.children) Collect(child.gameObject, includeInactive, list);
         }
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in EngineLoop.objects) if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -135,10 +126,8 @@ namespace UnityEngine
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             switch (type)
             {
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
             }
             return go;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): Material, Shader (a small table of built-in shaders), Sprite, Font and Resources, written from how src/ and the other stand-ins call them.
+// Stand-in for the game engine (UnityEngine): Material, Shader (a small table of built-in shaders), Font and Resources, written from how src/ and the other stand-ins call them.
 using System;
 using System.Collections.Generic;
 
@@ -24,36 +24,20 @@ namespace UnityEngine
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         private int queue = -1;
 
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; queue = source.queue;
-            properties = new Dictionary<string, object>(source.properties);
-        }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
 
-        public Shader shader { get; set; }
         // -1 means the shader's own queue.
         public int renderQueue { get => queue; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
-        public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetInt(string name, int value) => properties[name] = (float)value;
-        public void SetFloat(string name, float value) => properties[name] = value;
         public void SetColor(string name, Color value) => properties[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
     }
 
-    public sealed class Sprite : Object { }
-
     public sealed class Font : Object
     {
-        public int fontSize;
-
         public Font(string name) { this.name = name; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
     public static class Resources
@@ -64,7 +48,7 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             if (typeof(T) != typeof(Font) || (path != "Arial.ttf" && path != "LegacyRuntime.ttf")) return null;
-            if (!builtIn.TryGetValue(path, out Object f)) builtIn[path] = f = new Font(path.Substring(0, path.Length - 4)) { fontSize = 14 };
+            if (!builtIn.TryGetValue(path, out Object f)) builtIn[path] = f = new Font(path.Substring(0, path.Length - 4));
             return (T)f;
         }
     }

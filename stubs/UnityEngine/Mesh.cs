@@ -14,7 +14,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public int subMeshCount
@@ -32,8 +31,6 @@ namespace UnityEngine
             foreach (int i in tris) if (i < 0 || i >= verts.Length) throw new ArgumentException("Mesh.SetTriangles: index " + i + " out of range of " + verts.Length + " vertices");
             submeshes[submesh] = (int[])tris.Clone();
         }
-        public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
 
         // Smooth normals: each vertex takes the area-weighted face normals around it.
         public void RecalculateNormals()
@@ -60,23 +57,13 @@ namespace UnityEngine
 
     internal static class Primitives
     {
-        // Unit shapes centred on the origin: a box, a quad, a 10 x 10 plane, or a sphere stretched into capsule and cylinder height.
+        // Unit shapes centred on the origin: a sphere, or one stretched into capsule and cylinder height.
         internal static Mesh Build(PrimitiveType type)
         {
             var m = new Mesh { name = type.ToString() };
             var v = new List<Vector3>(); var t = new List<int>();
             switch (type)
             {
-                case PrimitiveType.Cube:
-                    for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f));
-                    t.AddRange(new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
-                    break;
-                case PrimitiveType.Quad: case PrimitiveType.Plane:
-                    float h = type == PrimitiveType.Quad ? 0.5f : 5f;
-                    if (type == PrimitiveType.Quad) v.AddRange(new[] { new Vector3(-h, -h, 0), new Vector3(h, -h, 0), new Vector3(-h, h, 0), new Vector3(h, h, 0) });
-                    else v.AddRange(new[] { new Vector3(-h, 0, -h), new Vector3(h, 0, -h), new Vector3(-h, 0, h), new Vector3(h, 0, h) });
-                    t.AddRange(new[] { 0, 2, 1, 2, 3, 1 });
-                    break;
                 default:
                     const int rings = 8, segs = 12;
                     float yScale = type == PrimitiveType.Sphere ? 1f : 2f;

@@ -63,38 +63,26 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.finished = true; routines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in routines.ToArray()) if (c.Root == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines() { foreach (Coroutine c in routines.ToArray()) StopCoroutine(c); }
 
     }
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        private float waitUntil = float.NegativeInfinity;
         private Coroutine waitFor;
         internal bool finished;
-        internal IEnumerator Root { get; }
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
 
         // Runs to the next yield; false once the routine (with every routine nested in it) is done.
         internal bool Advance()
         {
             if (finished) return false;
-            if (Time.time < waitUntil || (waitFor != null && !waitFor.finished)) return true;
+            if (waitFor != null && !waitFor.finished) return true;
             waitFor = null;
             while (stack.Count > 0)
             {
@@ -106,7 +94,6 @@ namespace UnityEngine
                 switch (e.Current)
                 {
                     case IEnumerator nested: stack.Push(nested); continue;
-                    case WaitForSeconds w: waitUntil = Time.time + w.seconds; break;
                     case Coroutine c: waitFor = c; break;
                 }
                 return true;

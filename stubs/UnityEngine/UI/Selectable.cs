@@ -8,40 +8,29 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public bool IsInteractable() => interactable && isActiveAndEnabled;
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        // A left click on an active, interactable button fires onClick.
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable()) onClick.Invoke();
-        }
     }
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
 
         private string value = "";
         private Graphic placeholderGraphic;
         private Text shownText;
 
         public ContentType contentType { get; set; }
-        public LineType lineType { get; set; }
         public int characterLimit { get; set; }
         public bool isFocused { get; private set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public Text textComponent { get => shownText; set { shownText = value; Show(); } }
         public Graphic placeholder { get => placeholderGraphic; set { placeholderGraphic = value; Show(); } }
@@ -65,14 +54,6 @@ namespace UnityEngine.UI
         {
             if (shownText != null) shownText.text = value;
             if (placeholderGraphic != null) placeholderGraphic.gameObject.SetActive(value.Length == 0);
-        }
-
-        public void ActivateInputField() { if (IsInteractable()) isFocused = true; }
-        public void DeactivateInputField()
-        {
-            if (!isFocused) return;
-            isFocused = false;
-            onEndEdit.Invoke(value);
         }
     }
 }
