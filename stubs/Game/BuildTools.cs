@@ -27,7 +27,6 @@ public class BuildModel
 public class BuildPreview
 {
     public ItemProto item;
-    public PrefabDesc desc;
     public Vector3 lpos;
     public Vector3 lpos2;
     public int inputObjId;
@@ -38,7 +37,6 @@ public class BuildPreview
 // The held tool; its cursor is a planet-local point (the host's stand-in for the mouse ray).
 public class PlayerAction_Build
 {
-    public PlayerController controller;
     public BuildModel model = new BuildModel();
     public BuildTool activeTool;
     public BuildTool_Click clickTool = new BuildTool_Click();
@@ -48,7 +46,6 @@ public class PlayerAction_Build
 
     public PlayerAction_Build(PlayerController controller)
     {
-        this.controller = controller;
         foreach (BuildTool tool in new BuildTool[] { clickTool, pathTool, addonTool, inserterTool })
         {
             tool.actionBuild = this;
@@ -173,7 +170,7 @@ public abstract class BuildTool
 
     protected BuildPreview AddPreview(Vector3 lpos)
     {
-        BuildPreview preview = new BuildPreview { item = handItem, desc = handPrefabDesc, lpos = lpos, lpos2 = lpos };
+        BuildPreview preview = new BuildPreview { item = handItem, lpos = lpos, lpos2 = lpos };
         buildPreviews.Add(preview);
         return preview;
     }

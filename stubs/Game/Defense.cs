@@ -15,7 +15,6 @@ public class DataPool<T> where T : struct, IPoolObject
     public T[] buffer = new T[8];
     public int capacity = 8;
     public int cursor = 1;
-    public int count;
     private readonly List<int> recycle = new List<int>();
 
     public int Add()
@@ -26,7 +25,6 @@ public class DataPool<T> where T : struct, IPoolObject
         if (id >= capacity) { capacity *= 2; Array.Resize(ref buffer, capacity); }
         buffer[id] = default;
         buffer[id].ID = id;
-        count++;
         return id;
     }
 
@@ -36,10 +34,9 @@ public class DataPool<T> where T : struct, IPoolObject
         buffer = saved;
         capacity = saved.Length;
         cursor = Math.Max(1, savedCursor);
-        count = 0;
         recycle.Clear();
         for (int i = 1; i < cursor; i++)
-            if (buffer[i].ID == i) count++; else recycle.Add(i);
+            if (buffer[i].ID != i) recycle.Add(i);
     }
 
     public void Remove(int id)
@@ -47,11 +44,10 @@ public class DataPool<T> where T : struct, IPoolObject
         if (id <= 0 || id >= cursor || buffer[id].ID != id) return;
         buffer[id] = default;
         recycle.Add(id);
-        count--;
     }
 }
 
-public enum ETargetType { None, Entity, Enemy, Ruin, Craft, Player }
+public enum ETargetType { None, Entity, Enemy, Ruin }
 
 public struct SkillTarget
 {
@@ -70,7 +66,7 @@ public struct TurretComponent : IPoolObject
     public bool isLockingTarget;
     public Vector3 localPos;
     public Quaternion localRot;
-    public float attackRange, spaceAttackRange, pitchDownMax, pitchUpMax;
+    public float spaceAttackRange, pitchDownMax, pitchUpMax;
     public int damage, fireCooldown, shotsFired;
 
     int IPoolObject.ID { get => id; set => id = value; }
@@ -170,7 +166,7 @@ public struct TurretComponent : IPoolObject
 
 public struct FieldGeneratorComponent : IPoolObject
 {
-    public int id, entityId, pcId;
+    public int id, pcId;
     public long energy, energyCapacity;
     public Vector4 holder;   // position on the planet; w = field radius
 
@@ -207,7 +203,6 @@ public class DefenseSystem
         t.ammoType = (EAmmoType)(int)desc.turretType;   // the two enums run in step
         t.localPos = e.pos;
         t.localRot = e.rot;
-        t.attackRange = desc.turretMaxAttackRange;
         t.spaceAttackRange = desc.turretSpaceAttackRange;
         t.pitchDownMax = desc.turretPitchDownMax;
         t.pitchUpMax = desc.turretPitchUpMax;
@@ -221,7 +216,6 @@ public class DefenseSystem
         int id = fieldGenerators.Add();
         ref FieldGeneratorComponent f = ref fieldGenerators.buffer[id];
         ref EntityData e = ref factory.entityPool[entityId];
-        f.entityId = entityId;
         f.pcId = e.powerConId;
         f.energyCapacity = desc.fieldGenEnergyCapacity;
         f.holder = new Vector4(e.pos.x, e.pos.y, e.pos.z, factory.planet.realRadius + PlanetATField.ShieldHeight);
@@ -274,11 +268,7 @@ public class DefenseSystem
 
 public struct ATFieldRayTest
 {
-    public ERayTestSkillType skillType;
-    public int skillId;
-    public Vector3 begin, end;
     public bool hit;
-    public Vector3 hitPoint;
 }
 
 // The planet shield: the sum of its generators; ray tests are queued while it is being hit.
@@ -286,11 +276,10 @@ public class PlanetATField
 {
     public const float ShieldHeight = 70.8f;
     public PlanetData planet;
-    public long energy, energyMax;
+    public long energy;
     public int generatorCount;
     public bool rayTesting;
     public int rayTestFrames, colliderHotFrames;
-    public float physicsChangeSensitivity;
     public ATFieldRayTest[] rayTests = new ATFieldRayTest[1];
     public int rayTestCursor = 1;
 
@@ -300,7 +289,7 @@ public class PlanetATField
 
     public void BeginRayTests(int frames) { rayTesting = true; rayTestFrames = frames; }
     public void SetColliderHot(int frames) { colliderHotFrames = frames; }
-    public void SetPhysicsChangeSensitivity(float sensitivity) { physicsChangeSensitivity = sensitivity; }
+    public void SetPhysicsChangeSensitivity(float sensitivity) { }
 
     // Queues a ray (astro-local ends) and tests it against a sphere of the planet radius plus height.
     public int AddRaycastTest(ERayTestSkillType skillType, int skillId, ref Vector3 begin, ref Vector3 end, float height)
@@ -310,7 +299,7 @@ public class PlanetATField
         VectorLF3 origin = begin, dir = (end - begin).normalized, center = VectorLF3.zero;
         RCHCPULF hit = default;
         bool hitSphere = Phys.RayCastSphereLF(ref origin, ref dir, (end - begin).magnitude, ref center, planet.realRadius + height, ref hit);
-        rayTests[id] = new ATFieldRayTest { skillType = skillType, skillId = skillId, begin = begin, end = end, hit = hitSphere, hitPoint = hit.point };
+        rayTests[id] = new ATFieldRayTest { hit = hitSphere };
         return id;
     }
 
@@ -346,7 +335,7 @@ public class PlanetATField
     private void Recount()
     {
         DefenseSystem defense = planet.factory != null ? planet.factory.defenseSystem : null;
-        energy = energyMax = 0;
+        energy = 0;
         generatorCount = 0;
         if (defense != null)
             for (int i = 1; i < defense.fieldGenerators.cursor; i++)
@@ -354,7 +343,6 @@ public class PlanetATField
                 if (defense.fieldGenerators.buffer[i].id != i) continue;
                 generatorCount++;
                 energy += defense.fieldGenerators.buffer[i].energy;
-                energyMax += defense.fieldGenerators.buffer[i].energyCapacity;
             }
     }
 }

@@ -20,9 +20,6 @@ public struct EntityData
 
 public struct PrebuildData
 {
-    public short protoId;
-    public Vector3 pos;
-    public Quaternion rot;
 }
 
 public class PlanetFactory
@@ -123,9 +120,8 @@ public class PlanetFactory
     public void KillEntityFinally(int entityId, bool spawnPrebuild)
     {
         if (entityId <= 0 || entityId >= entityCursor || entityPool[entityId].id != entityId) return;
-        EntityData e = entityPool[entityId];
         RemoveEntityWithComponents(entityId, false);
-        if (spawnPrebuild) prebuildPool.Add(new PrebuildData { protoId = e.protoId, pos = e.pos, rot = e.rot });
+        if (spawnPrebuild) prebuildPool.Add(new PrebuildData());
     }
 
     public void UnloadDisplay()
@@ -262,19 +258,15 @@ public class MiniBlockContainer
 public class PlatformSystem
 {
     public const float CellSize = 1.3333333f;
-    public PlanetData planet;
     public float radius;
     public int latitudeCount;
     public int[] ringCellCounts;
-    public byte[] reformData;   // foundation level of each latitude ring
-    public bool imported;
 
     public PlatformSystem(PlanetData _planet) : this(_planet, false) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlatformSystem(PlanetData _planet, bool import)
     {
-        planet = _planet;
         radius = _planet.radius;
         latitudeCount = Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * radius / CellSize));
         ringCellCounts = new int[latitudeCount];
@@ -283,7 +275,5 @@ public class PlatformSystem
             float lat = ((i + 0.5f) / latitudeCount - 0.5f) * Mathf.PI;
             ringCellCounts[i] = Mathf.Max(1, Mathf.RoundToInt(2f * Mathf.PI * radius * Mathf.Cos(lat) / CellSize));
         }
-        reformData = new byte[latitudeCount];
-        imported = import;
     }
 }

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum EAstroType { None, Star, Planet, EnemyHive }
+public enum EAstroType { None, Star, Planet }
 
 // One body in the galaxy-wide astro table (index = astro id).
 public struct AstroData

@@ -314,10 +314,9 @@ public class ProductionStatistics
     }
 }
 
-// Items made and used by one factory, by item id.
+// Items used by one factory, by item id.
 public class FactoryProductionStat
 {
-    public int[] productRegister = new int[12000];
     public int[] consumeRegister = new int[12000];
 }
 
@@ -327,20 +326,15 @@ public class WarningSystem
 
     public struct WarningData : IPoolObject
     {
-        public int id, factoryId, objectId, signalId;
+        public int id;
         int IPoolObject.ID { get => id; set => id = value; }
     }
 
     public DataPool<WarningData> warningPool = new DataPool<WarningData>();
 
-    public int warningCount => warningPool.count;
-
     public int NewWarningData(int factoryId, int objectId, int signalId)
     {
         int id = warningPool.Add();
-        warningPool.buffer[id].factoryId = factoryId;
-        warningPool.buffer[id].objectId = objectId;
-        warningPool.buffer[id].signalId = signalId;
         return id;
     }
 

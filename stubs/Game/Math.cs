@@ -26,17 +26,10 @@ public struct VectorLF3 : IEquatable<VectorLF3>
 
     public static VectorLF3 operator +(VectorLF3 a, VectorLF3 b) => new VectorLF3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static VectorLF3 operator +(VectorLF3 a, Vector3 b) => new VectorLF3(a.x + b.x, a.y + b.y, a.z + b.z);
-    public static VectorLF3 operator +(Vector3 a, VectorLF3 b) => new VectorLF3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static VectorLF3 operator -(VectorLF3 a, VectorLF3 b) => new VectorLF3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static VectorLF3 operator -(VectorLF3 a, Vector3 b) => new VectorLF3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static VectorLF3 operator -(Vector3 a, VectorLF3 b) => new VectorLF3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static VectorLF3 operator -(VectorLF3 a) => new VectorLF3(-a.x, -a.y, -a.z);
     public static VectorLF3 operator *(VectorLF3 a, double d) => new VectorLF3(a.x * d, a.y * d, a.z * d);
     public static VectorLF3 operator *(VectorLF3 a, float d) => new VectorLF3(a.x * d, a.y * d, a.z * d);
-    public static VectorLF3 operator *(double d, VectorLF3 a) => a * d;
-    public static VectorLF3 operator *(float d, VectorLF3 a) => a * (double)d;
     public static VectorLF3 operator /(VectorLF3 a, double d) => new VectorLF3(a.x / d, a.y / d, a.z / d);
-    public static VectorLF3 operator /(VectorLF3 a, float d) => a / (double)d;
     public static bool operator ==(VectorLF3 a, VectorLF3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(VectorLF3 a, VectorLF3 b) => !(a == b);
 
@@ -75,9 +68,6 @@ public static class Maths
 // A ray hit in double precision.
 public struct RCHCPULF
 {
-    public VectorLF3 point;
-    public VectorLF3 normal;
-    public double dist;
 }
 
 public static class Phys
@@ -93,9 +83,6 @@ public static class Phys
         if (disc < 0) return false;
         double t = Math.Max(0, -b - Math.Sqrt(disc));
         if (t > length) return false;
-        hit.dist = t;
-        hit.point = origin + dir * t;
-        hit.normal = (hit.point - center).normalized;
         return true;
     }
 }

@@ -187,23 +187,19 @@ public class PlanetRawData
 public struct VeinGroup
 {
     public int type;
-    public int count;
-    public long amount;
-    public Vector3 pos;
 
-    public void SetNull() { type = 0; count = 0; amount = 0; pos = Vector3.zero; }
+    public void SetNull() { type = 0; }
 }
 
 // The planet's sky settings holder.
 public class AmbientDesc : MonoBehaviour
 {
-    public Color ambientColor = Color.white;
 }
 
 // Colliders of the planet's entities, by collider id.
 public class PlanetPhysics
 {
-    public struct ColliderData { public int objId; public Vector3 pos; public float radius; }
+    public struct ColliderData { public int objId; }
 
     public PlanetData planet;
     public readonly Dictionary<int, ColliderData> colliders = new Dictionary<int, ColliderData>();
@@ -217,13 +213,13 @@ public class PlanetPhysics
 
     public int AddColliderData(int objId, Vector3 pos, float radius)
     {
-        colliders[nextId] = new ColliderData { objId = objId, pos = pos, radius = radius };
+        colliders[nextId] = new ColliderData { objId = objId };
         return nextId++;
     }
 
     public void RemoveLinkedColliderData(int id) { colliders.Remove(id); }
 
-    // Moves each collider to its entity; colliders of removed entities go.
+    // Colliders of removed entities go.
     public void RefreshColliders()
     {
         PlanetFactory factory = planet.factory;
@@ -231,8 +227,6 @@ public class PlanetPhysics
         {
             ColliderData c = colliders[id];
             if (factory == null || c.objId <= 0 || c.objId >= factory.entityCursor || factory.entityPool[c.objId].colliderId != id) { colliders.Remove(id); continue; }
-            c.pos = factory.entityPool[c.objId].pos;
-            colliders[id] = c;
         }
     }
 }
@@ -240,11 +234,10 @@ public class PlanetPhysics
 // Sound sources of the planet's entities, by audio id (value: the entity).
 public class PlanetAudio
 {
-    public PlanetData planet;
     public readonly Dictionary<int, int> sources = new Dictionary<int, int>();
     private int nextId;
 
-    public PlanetAudio(PlanetData planet) { this.planet = planet; }
+    public PlanetAudio(PlanetData planet) { }
 
     public void Init() { sources.Clear(); nextId = 1; }
 

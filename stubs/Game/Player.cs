@@ -7,7 +7,6 @@ public enum EMovementState { Walk, Drift, Fly, Sail }
 
 public class Player
 {
-    public GameData gameData;
     public GameObject gameObject;
     public PlayerController controller;
     public Mecha mecha;
@@ -26,7 +25,7 @@ public class Player
 
     public static Player Create(GameData data)
     {
-        Player player = new Player { gameData = data, gameObject = new GameObject("Player") };
+        Player player = new Player { gameObject = new GameObject("Player") };
         player.mecha = new Mecha(player);
         player.package = new StorageComponent(80);
         player.controller = player.gameObject.AddComponent<PlayerController>();
@@ -66,12 +65,11 @@ public class Player
 
 public class Mecha
 {
-    public Player player;
     public StorageComponent warpStorage = new StorageComponent(1);
     public float maxWarpSpeed = 1000000f;
     public float walkSpeed = 8f, maxSailSpeed = 2000f;
 
-    public Mecha(Player player) { this.player = player; }
+    public Mecha(Player player) { }
 }
 
 // Slots of up to an item's stack size each.

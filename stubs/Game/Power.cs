@@ -34,7 +34,7 @@ public class PowerNetwork
     public readonly List<int> nodes = new List<int>();
     public readonly List<int> generators = new List<int>();
     public readonly List<int> consumers = new List<int>();
-    public long energyRequired, energyCapacity, energyServed;
+    public long energyRequired, energyCapacity;
     public double consumerRatio;
 }
 
@@ -171,11 +171,9 @@ public class PowerSystem
             }
             net.energyCapacity = supply;
             net.consumerRatio = net.energyRequired > 0 ? Math.Min(1.0, supply / (double)net.energyRequired) : 1.0;
-            net.energyServed = 0;
             foreach (int c in net.consumers)
             {
                 consumerPool[c].servedEnergy = (long)(consumerPool[c].requiredEnergy * net.consumerRatio);
-                net.energyServed += consumerPool[c].servedEnergy;
             }
         }
         for (int i = 1; i < consumerCursor; i++)

@@ -3,9 +3,9 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum EAmmoType { None, Bullet, Laser, Cannon, Plasma, Missile }
+public enum EAmmoType { None, Bullet, Laser, Cannon, Plasma }
 
-public enum ETurretType { None, Gauss, Laser, Cannon, Plasma, Missile }
+public enum ETurretType { None, Gauss, Laser, Cannon, Plasma }
 
 public class Proto
 {
@@ -48,10 +48,8 @@ public class PrefabDesc
     public int modelIndex;
     public Mesh[] lodMeshes = new Mesh[0];
     public Material[][] lodMaterials = new Material[0][];
-    public bool isBelt, isInserter, isMonitor;
+    public bool isBelt, isMonitor;
     public EAddonType addonType;
-    public bool isPowerNode;
-    public float powerConnectDistance, powerCoverRadius;
     public bool photovoltaic, windForcedPower;
     public long genEnergyPerTick;
     public long workEnergyPerTick, idleEnergyPerTick;
@@ -79,10 +77,10 @@ public static class LDB
             Item(1210, "空间翘曲器", 20),
             Item(1608, "反物质胶囊", 20, EAmmoType.Plasma, new PrefabDesc()),
             Item(2101, "传送带", 300, desc: new PrefabDesc { modelIndex = 1, isBelt = true }),
-            Item(2102, "分拣器", 50, desc: new PrefabDesc { modelIndex = 2, isInserter = true }),
+            Item(2102, "分拣器", 50, desc: new PrefabDesc { modelIndex = 2 }),
             Item(2103, "流速监测器", 20, desc: new PrefabDesc { modelIndex = 3, isMonitor = true, addonType = EAddonType.Belt }),
             Item(2104, "喷涂机", 50, desc: new PrefabDesc { modelIndex = 4, addonType = EAddonType.Belt, workEnergyPerTick = 1500, idleEnergyPerTick = 100 }),
-            Item(2105, "电力感应塔", 50, desc: new PrefabDesc { modelIndex = 5, isPowerNode = true, powerConnectDistance = 12.5f, powerCoverRadius = 10.5f }),
+            Item(2105, "电力感应塔", 50, desc: new PrefabDesc { modelIndex = 5 }),
             Item(2106, "太阳能板", 50, desc: new PrefabDesc { modelIndex = 6, photovoltaic = true, genEnergyPerTick = 6000 }),
             Item(2107, "电浆炮塔", 50, desc: new PrefabDesc { modelIndex = 7, turretType = ETurretType.Plasma, turretMaxAttackRange = 5000f, turretSpaceAttackRange = 6000f, turretDamage = 1200, turretVSCaps = 2, workEnergyPerTick = 200000, idleEnergyPerTick = 5000 }),
             Item(2108, "护盾发生器", 20, desc: new PrefabDesc { modelIndex = 8, fieldGenEnergyCapacity = 1200000000L, workEnergyPerTick = 250000, idleEnergyPerTick = 15000 }),

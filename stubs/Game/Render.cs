@@ -7,7 +7,7 @@ using UnityEngine;
 // Building instances by model index; Render draws those of one planet (specifyPlanet, else the local planet).
 public class GPUInstancingManager
 {
-    public struct Instance { public bool alive; public int objId; public Vector3 pos; public Quaternion rot; }
+    public struct Instance { public bool alive; public Vector3 pos; }
 
     public PlanetData specifyPlanet;
     public PlanetData activePlanet;
@@ -19,7 +19,7 @@ public class GPUInstancingManager
     {
         if (modelIndex <= 0) return 0;
         if (!models.TryGetValue(modelIndex, out List<Instance> list)) { list = new List<Instance> { default }; models[modelIndex] = list; }
-        Instance inst = new Instance { alive = true, objId = objId, pos = pos, rot = rot };
+        Instance inst = new Instance { alive = true, pos = pos };
         for (int i = 1; i < list.Count; i++)
             if (!list[i].alive) { list[i] = inst; return i; }
         list.Add(inst);

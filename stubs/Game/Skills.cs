@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum ERayTestSkillType { None, SpaceLaserSweep, SpaceLaserOneShot }
+public enum ERayTestSkillType { None, SpaceLaserSweep }
 
 // Hit points of a building under fire.
 public struct CombatStat : IPoolObject

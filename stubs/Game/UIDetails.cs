@@ -24,22 +24,16 @@ public class UIPlanetDetail : ManualBehaviour
 
 public class UIVeinDetail : ManualBehaviour
 {
-    public PlanetData inspectPlanet;
-
     public void SetInspectPlanet(PlanetData planet)
     {
-        inspectPlanet = planet;
         if (planet == null) _Close(); else _Open();
     }
 }
 
 public class UIMarkerDetail : ManualBehaviour
 {
-    public PlanetData inspectPlanet;
-
     public void SetInspectPlanet(PlanetData planet)
     {
-        inspectPlanet = planet;
         if (planet == null) _Close(); else _Open();
     }
 }

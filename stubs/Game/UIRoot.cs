@@ -96,7 +96,6 @@ public class UIGame : MonoBehaviour
     public UIMarkerDetail markerDetail;
     public UIShieldDetail shieldDetail;
     public UIBuildingGrid buildingGrid;
-    public PlanetData zScreenPlanet;
 
     // The open windows' per-frame work.
     public void GameTick()
@@ -127,7 +126,7 @@ public class UIGame : MonoBehaviour
         planetDetail._Open();
     }
 
-    public void SetZScreenDetail(PlanetData planet) { zScreenPlanet = planet; }
+    public void SetZScreenDetail(PlanetData planet) { }
 }
 
 // The game's UI base: its owner drives the lifecycle by hand; the _On* hooks do the work.
@@ -143,7 +142,6 @@ public class ManualBehaviour : MonoBehaviour
     public void _Open() { if (active) return; active = true; gameObject.SetActive(true); _OnOpen(); }
     public void _Close() { if (!active) return; active = false; _OnClose(); gameObject.SetActive(false); }
     public void _Destroy() { _Free(); _OnDestroy(); Destroy(gameObject); }
-    public void _Update() { if (active) _OnUpdate(); }
     public void _LateUpdate() { if (active) _OnLateUpdate(); }
 
     protected virtual void _OnCreate() { }
@@ -152,7 +150,6 @@ public class ManualBehaviour : MonoBehaviour
     protected virtual void _OnOpen() { }
     protected virtual void _OnClose() { }
     protected virtual void _OnDestroy() { }
-    protected virtual void _OnUpdate() { }
     protected virtual void _OnLateUpdate() { }
 }
 
