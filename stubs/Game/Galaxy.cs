@@ -30,8 +30,7 @@ public class GameDesc
 public class StarData
 {
     public const double LightYear = 2400000.0;
-    public GalaxyData galaxy;
-    public int id, index;
+    public int id;
     public string name = "", overrideName = "";
     public VectorLF3 uPosition;
     public Quaternion runtimeRotation = Quaternion.identity;
@@ -48,8 +47,6 @@ public class StarData
 
 public class GalaxyData
 {
-    public int seed;
-    public int starCount;
     public StarData[] stars = new StarData[0];
     public AstroData[] astrosData = new AstroData[0];
     public PlanetFactory[] astrosFactory = new PlanetFactory[0];
@@ -97,13 +94,13 @@ public static class UniverseGen
     public static GalaxyData CreateGalaxy(GameDesc gameDesc)
     {
         System.Random rand = new System.Random(gameDesc.galaxySeed);
-        GalaxyData galaxy = new GalaxyData { seed = gameDesc.galaxySeed, starCount = gameDesc.starCount };
+        GalaxyData galaxy = new GalaxyData();
         galaxy.stars = new StarData[gameDesc.starCount];
         galaxy.astrosData = new AstroData[(gameDesc.starCount + 1) * 100];
         galaxy.astrosFactory = new PlanetFactory[galaxy.astrosData.Length];
         for (int i = 0; i < gameDesc.starCount; i++)
         {
-            StarData star = new StarData { galaxy = galaxy, id = i + 1, index = i, name = StarNames[i % StarNames.Length] + (i >= StarNames.Length ? "-" + (i / StarNames.Length) : "") };
+            StarData star = new StarData { id = i + 1, name = StarNames[i % StarNames.Length] + (i >= StarNames.Length ? "-" + (i / StarNames.Length) : "") };
             star.uPosition = new VectorLF3((i * 4.0 + rand.NextDouble()) * StarData.LightYear, (rand.NextDouble() - 0.5) * StarData.LightYear, (i % 2) * 2.5 * StarData.LightYear);
             star.hiveAstroOrbits = new[] { new AstroOrbitData { orbitRadius = 4.4f } };
             galaxy.stars[i] = star;

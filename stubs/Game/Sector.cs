@@ -6,7 +6,7 @@ using UnityEngine;
 // An enemy; astroId 0 means pos is a universe position in sector space, else pos is in that astro's frame.
 public struct EnemyData
 {
-    public int id, protoId, astroId;
+    public int id, astroId;
     public VectorLF3 pos;
     public int hp;
     public bool isInvincible;
@@ -19,18 +19,15 @@ public class SpaceSector
     public const double AttackRange = 5000.0;
     public const int LaserDamage = 150, LaserLife = 30;
 
-    public GameData gameData;
     public GalaxyData galaxy;
     public AstroData[] galaxyAstros;
     public SkillSystem skillSystem;
     public EnemyData[] enemyPool = new EnemyData[8];
     public int enemyCursor = 1;
-    public int enemyCount, enemiesKilled;
     private readonly List<int> enemyRecycle = new List<int>();
 
     public SpaceSector(GameData data)
     {
-        gameData = data;
         galaxy = data.galaxy;
         galaxyAstros = galaxy.astrosData;
         skillSystem = new SkillSystem(this);
@@ -48,8 +45,7 @@ public class SpaceSector
             id = enemyCursor++;
             if (id >= enemyPool.Length) Array.Resize(ref enemyPool, enemyPool.Length * 2);
         }
-        enemyPool[id] = new EnemyData { id = id, protoId = 8113, astroId = 0, pos = uPos, hp = EnemyHp };
-        enemyCount++;
+        enemyPool[id] = new EnemyData { id = id, astroId = 0, pos = uPos, hp = EnemyHp };
         return id;
     }
 
@@ -58,7 +54,6 @@ public class SpaceSector
         if (id <= 0 || id >= enemyCursor || enemyPool[id].id != id) return;
         enemyPool[id] = default;
         enemyRecycle.Add(id);
-        enemyCount--;
     }
 
     public void DamageEnemy(int id, int damage)
@@ -67,7 +62,6 @@ public class SpaceSector
         enemyPool[id].hp -= damage;
         if (enemyPool[id].hp > 0) return;
         RemoveEnemy(id);
-        enemiesKilled++;
     }
 
     public void TransformFromAstro_ref(int astroId, out VectorLF3 upos, ref VectorLF3 lpos)
@@ -107,7 +101,7 @@ public class SpaceSector
                 }
             }
             if (bestFactory != null)
-                skillSystem.CastLaserSweep(bestFactory.planet.star.astroId, i, from, bestPos, bestFactory.planet.id, bestEntity, LaserDamage, LaserLife);
+                skillSystem.CastLaserSweep(bestFactory.planet.star.astroId, from, bestPos, bestFactory.planet.id, bestEntity, LaserDamage, LaserLife);
         }
         skillSystem.GameTick(time);
     }

@@ -8,7 +8,7 @@ public enum ERayTestSkillType { None, SpaceLaserSweep }
 // Hit points of a building under fire.
 public struct CombatStat : IPoolObject
 {
-    public int id, hp, hpMax, astroId, originAstroId, objectId, warningId;
+    public int id, hp, originAstroId, objectId, warningId;
 
     int IPoolObject.ID { get => id; set => id = value; }
 }
@@ -16,12 +16,11 @@ public struct CombatStat : IPoolObject
 // An enemy's laser from beginPosU to endPosU for a number of ticks; a planet shield on the way takes the damage.
 public struct SpaceLaserSweep : IPoolObject
 {
-    public int id, starAstroId, casterId, targetAstroId, targetEntityId;
+    public int id, starAstroId, targetAstroId, targetEntityId;
     public VectorLF3 beginPosU, endPosU;
     public int life, damage;
     public bool determined;
     public int atfAstroId, atfRayId;
-    public long absorbed, dealt;
 
     int IPoolObject.ID { get => id; set => id = value; }
 
@@ -43,14 +42,9 @@ public struct SpaceLaserSweep : IPoolObject
         if (atfAstroId > 0 && atfRayId > 0)
         {
             PlanetATField field = skillSystem.sector.galaxy.PlanetByAstroId(atfAstroId).factory.planetATField;
-            if (field.rayTests[atfRayId].hit && field.energy > 0)
-            {
-                rest = field.TakeDamage(damage);
-                absorbed += damage - rest;
-            }
+            if (field.rayTests[atfRayId].hit && field.energy > 0) rest = field.TakeDamage(damage);
         }
         if (rest <= 0) return;
-        dealt += rest;
         skillSystem.DamageEntity(targetAstroId, targetEntityId, (int)rest);
     }
 }
@@ -70,11 +64,11 @@ public class SkillSystem
         astroFactories = sector.galaxy.astrosFactory;
     }
 
-    public int CastLaserSweep(int starAstroId, int casterId, VectorLF3 from, VectorLF3 to, int targetAstroId, int targetEntityId, int damage, int life)
+    public int CastLaserSweep(int starAstroId, VectorLF3 from, VectorLF3 to, int targetAstroId, int targetEntityId, int damage, int life)
     {
         int id = laserSweeps.Add();
         ref SpaceLaserSweep s = ref laserSweeps.buffer[id];
-        s.starAstroId = starAstroId; s.casterId = casterId; s.beginPosU = from; s.endPosU = to;
+        s.starAstroId = starAstroId; s.beginPosU = from; s.endPosU = to;
         s.targetAstroId = targetAstroId; s.targetEntityId = targetEntityId; s.damage = damage; s.life = life;
         return id;
     }
@@ -119,7 +113,7 @@ public class SkillSystem
         {
             e.combatStatId = combatStats.Add();
             ref CombatStat c = ref combatStats.buffer[e.combatStatId];
-            c.hp = c.hpMax = EntityHp; c.astroId = c.originAstroId = astroId; c.objectId = entityId;
+            c.hp = EntityHp; c.originAstroId = astroId; c.objectId = entityId;
         }
         ref CombatStat stat = ref combatStats.buffer[e.combatStatId];
         stat.hp -= damage;

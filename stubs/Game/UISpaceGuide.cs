@@ -24,18 +24,14 @@ public class UISpaceGuideEntry : ManualBehaviour
     public bool forceRefresh;
     public ESpaceGuideType guideType;
     public int objId;
-    public int param;
     public Vector3 pos;
-    public float radius;
     private int shownObjId;
 
     public void Set(ESpaceGuideType _guideType, int _objId, int _param, Vector3 _pos, float _radius)
     {
         guideType = _guideType;
         objId = _objId;
-        param = _param;
         pos = _pos;
-        radius = _radius;
     }
 
     protected override void _OnOpen() { forceRefresh = true; }
