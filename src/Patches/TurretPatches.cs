@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using PelleRex.Starport.World;
 using HarmonyLib;
 using UnityEngine;
@@ -54,11 +55,14 @@ internal static class TurretPitchNoLimitPatch {
         });
     }
 
-    private static bool Prefix(TurretComponent __instance, ref bool __result) {
-        // The station is taken from the local planet, not the turret's factory. Turrets on a
-        // non-local station keep the vanilla pitch check.
+    private static bool Prefix(ref TurretComponent __instance, ref bool __result) {
+        // The station is taken from the local planet. Entity ids are per planet, so the turret must
+        // also be the very slot of that station's turret pool; turrets on any other planet,
+        // a non-local station included, keep the vanilla pitch check.
         StarportPlanet station = StarportManager.Find(GameMain.localPlanet);
         if (station == null || !station.PlasmaTurrets.Contains(__instance.entityId)) return true;
+        TurretComponent[] pool = station.Planet.factory?.defenseSystem?.turrets.buffer;
+        if (pool == null || __instance.id <= 0 || __instance.id >= pool.Length || !Unsafe.AreSame(ref __instance, ref pool[__instance.id])) return true;
 
         __result = true;
         return false;

@@ -90,7 +90,7 @@ namespace PelleRex.Starport.World
             for (int i = 0; i < cells; i++)
             {
                 // One line runs along Z at Y=u and the other along Y at Z=u, so one pass draws one
-                // line in each direction.
+                // line in each direction; both are wound to face +X.
                 float u = -half + i * GridCellM;
                 verts[vi++] = new Vector3(epsilon, u - lineHalfWidth, -half);
                 verts[vi++] = new Vector3(epsilon, u + lineHalfWidth, -half);
@@ -102,8 +102,8 @@ namespace PelleRex.Starport.World
                 verts[vi++] = new Vector3(epsilon, -half, u + lineHalfWidth);
                 verts[vi++] = new Vector3(epsilon, half, u + lineHalfWidth);
                 verts[vi++] = new Vector3(epsilon, half, u - lineHalfWidth);
-                tris[ti++] = vi - 4; tris[ti++] = vi - 3; tris[ti++] = vi - 2;
-                tris[ti++] = vi - 4; tris[ti++] = vi - 2; tris[ti++] = vi - 1;
+                tris[ti++] = vi - 4; tris[ti++] = vi - 2; tris[ti++] = vi - 3;
+                tris[ti++] = vi - 4; tris[ti++] = vi - 1; tris[ti++] = vi - 2;
             }
             mesh.vertices = verts;
             mesh.triangles = tris;
@@ -196,13 +196,13 @@ namespace PelleRex.Starport.World
 
         /// <summary>
         /// Tries shaders in order until one is found; only the transparent case tries
-        /// Unlit/Transparent first. If every lookup fails, Diffuse is tried last after the error is
-        /// logged.
+        /// Sprites/Default first, which blends by the colour's alpha. If every lookup fails, Diffuse
+        /// is tried last after the error is logged.
         /// </summary>
         private static Material CreateMaterial(Color color, bool transparent)
         {
             Shader s = null;
-            if (transparent) s = Shader.Find("Unlit/Transparent");
+            if (transparent) s = Shader.Find("Sprites/Default");
             if (s == null) s = Shader.Find("Unlit/Color");
             if (s == null) s = Shader.Find("Sprites/Default");
             if (s == null) s = Shader.Find("Standard");

@@ -22,6 +22,9 @@ namespace PelleRex.Starport.World
             var factory = station.Planet.factory;
             if (station.InfrastructureReady)
             {
+                // A SolarEntity of 0 marks a build skipped below (no power/defense system or solar
+                // prototype); it is not tried again.
+                if (station.SolarEntity == 0) return;
                 bool solarValid = IsValidEntity(factory, station.SolarEntity);
                 // A ShieldEntity of 0 marks a station built without a shield prototype, and it
                 // counts as intact.
@@ -46,6 +49,7 @@ namespace PelleRex.Starport.World
                 station.ShieldEntity = 0;
                 station.InfrastructureReady = false;
             }
+            station.SolarEntity = 0;   // stays 0 when the build below is skipped
             var power = factory.powerSystem;
             var defense = factory.defenseSystem;
             if (power == null || defense == null)

@@ -294,6 +294,9 @@ namespace PelleRex.Starport.World
                     GameMain.data.galaxy.astrosFactory[planet.id] = null;
                 }
 
+                // PlaceInOrbit filled the astro entry; emptying it frees the id for the next station.
+                planet.galaxy.astrosData[planet.id] = default;
+
                 if (GameMain.data != null && planet.factoryIndex >= 0)
                 {
                     var factoryIndex = planet.factoryIndex;

@@ -96,6 +96,11 @@ namespace PelleRex.Starport.Tests
             AssertNear(new Vector3(0f, 4 * Grid, -2 * Grid), DeckLocal(station, station.Planet.aux.Snap(OnDeck(station, 3f, 4.1f, -2.2f), true, 2)));
             Assert.True(station.DeckGrid.activeSelf);
             Assert.False(UIRoot.instance.uiGame.buildingGrid.gridRenderer.enabled);
+            // Every grid line faces up from the deck (+X), so a back-face culling shader shows both directions.
+            Mesh grid = station.DeckGrid.GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = grid.vertices;
+            int[] t = grid.triangles;
+            for (int i = 0; i < t.Length; i += 3) Assert.True(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).x > 0f, "triangle " + i / 3);
             TestHost.Run("build release");
             Assert.False(station.DeckGrid.activeSelf);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace PelleRex.Starport.Tests
@@ -271,6 +272,19 @@ namespace PelleRex.Starport.Tests
             Assert.True(Turret(station).shotsFired >= 3);
             Assert.True(GameMain.spaceSector.enemyPool[enemy].hp < SpaceSector.EnemyHp);
             Assert.True(station.PlasmaAmmoReserve < 3 + capsules);
+
+            // A turret on the home planet under the station turret's entity id keeps the pitch limit.
+            PlanetFactory home = GameMain.data.GetOrCreateFactory(GameMain.data.galaxy.stars[0].planets[0]);
+            while (home.entityCursor < station.PlasmaTurrets[0]) home.AddEntityData(new EntityData());
+            Vector3 top = new Vector3(0f, home.planet.realRadius, 0f);
+            int entity = home.AddEntityData(new EntityData { protoId = 2107, pos = top, rot = Quaternion.identity });
+            Assert.Equal(station.PlasmaTurrets[0], entity);
+            int turret = home.defenseSystem.NewTurretComponent(entity, LDB.items.Select(2107).prefabDesc);
+            home.defenseSystem.turrets.buffer[turret].bulletCount = 1;
+            int above = EnemyAt(home.planet.uPosition + Maths.QRotateLF(home.planet.runtimeRotation, top + new Vector3(0f, 3000f, 0f)) - Me.uPosition);
+            Frames(5);
+            Assert.Equal(above, home.defenseSystem.turrets.buffer[turret].target.id);
+            Assert.False(home.defenseSystem.turrets.buffer[turret].isLockingTarget);
         }
 
         [Fact]
