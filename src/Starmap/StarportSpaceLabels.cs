@@ -8,7 +8,7 @@ namespace PelleRex.Starport.Starmap
     {
         private static int lastGpuResetVersion;
 
-        // Runs both parts: the cluster-view labels here and the in-space guide labels in the .2 part.
+        // Runs both parts: the cluster-view labels here and the in-space guide labels in StarportSpaceLabels.Guide.cs.
         public static void UpdateAll()
         {
             UpdateClusterLabels();
