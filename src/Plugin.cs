@@ -20,7 +20,7 @@ namespace PelleRex.Starport
             // as the plugin.
             gameObject.AddComponent<StarportManager>();                    // 每帧调度
             new HarmonyLib.Harmony(PluginGuid).PatchAll();                // 本插件内的补丁
-            Logger.LogInfo("[PelleRex.Starport] Phase 0 星港（Starport）spike 已加载：F9 打开面板（建站/传送/诊断/销毁）");
+            Logger.LogInfo("[PelleRex.Starport] 星港（Starport）已加载：F9 打开面板（建站/传送/诊断/销毁）");
         }
     }
 }

@@ -93,7 +93,7 @@ namespace PelleRex.Starport.Tests
                 host.StandardInput.Close();
                 string output = host.StandardOutput.ReadToEnd();
                 Assert.True(host.WaitForExit(60000));
-                Assert.Contains("[Info   :PelleRex Starport] [PelleRex.Starport] Phase 0 星港（Starport）spike 已加载：F9 打开面板", output);
+                Assert.Contains("[Info   :PelleRex Starport] [PelleRex.Starport] 星港（Starport）已加载：F9 打开面板", output);
             }
         }
 
