@@ -66,7 +66,7 @@ namespace PelleRex.Starport
 
 		private StarportPlanet landingTarget;
 		private long landingLockUntil;
-		public const float DeckGrid = 1.3333333f;
+		public const float DeckGridStep = 1.3333333f;
 
 		private static string notice = "";
 		private static float noticeUntil;
@@ -142,7 +142,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogError((object)("[Starport] 星门航渡异常：" + ex));
+				Plugin.Log.LogError("[Starport] 星门航渡异常：" + ex);
 				CancelGateTransit("星门航渡异常，已中断并解锁；详见 Player.log");
 			}
 
@@ -177,7 +177,7 @@ namespace PelleRex.Starport
 		{
 			notice = message;
 			noticeUntil = Time.unscaledTime + 6f;
-			Plugin.Log.LogInfo((object)("[Starport] " + message));
+			Plugin.Log.LogInfo("[Starport] " + message);
 		}
 
 		public static void ClearLocalPlanet()
@@ -209,12 +209,12 @@ namespace PelleRex.Starport
 				buildMenu._Close();
 				if (wasOpen || category != 0)
 				{
-					Plugin.Log.LogInfo((object)("[Starport] 起飞前收起建造栏 category=" + category));
+					Plugin.Log.LogInfo("[Starport] 起飞前收起建造栏 category=" + category);
 				}
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 起飞前收起建造栏失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 起飞前收起建造栏失败：" + ex.Message);
 			}
 		}
 
@@ -246,7 +246,7 @@ namespace PelleRex.Starport
 				GameMain.data.LeavePlanet();
 			}
 
-			Plugin.Log.LogInfo((object)("[Starport] 星门起飞卸载当前星球 id=" + departure.id + " " + departure.displayName + " reason=" + reason));
+			Plugin.Log.LogInfo("[Starport] 星门起飞卸载当前星球 id=" + departure.id + " " + departure.displayName + " reason=" + reason);
 		}
 
 		// Select a star port by reference (the starmap list does this on a row left-click).
@@ -349,8 +349,8 @@ namespace PelleRex.Starport
 			}
 
 			float t = Mathf.Clamp01(deployment.Progress);
-			VectorLF3 targetUPos = deployment.SourceUPos + (deployment.TargetUPos - deployment.SourceUPos) * t;
-			Vector3 localPos = Maths.QInvRotateLF(GameMain.data.relativeRot, targetUPos - GameMain.data.relativePos);
+			VectorLF3 shipUPos = deployment.SourceUPos + (deployment.TargetUPos - deployment.SourceUPos) * t;
+			Vector3 localPos = Maths.QInvRotateLF(GameMain.data.relativeRot, shipUPos - GameMain.data.relativePos);
 			deployment.Ship.transform.position = localPos;
 			VectorLF3 direction = deployment.TargetUPos - deployment.SourceUPos;
 			Vector3 dir = new Vector3((float)direction.x, (float)direction.y, (float)direction.z);
@@ -406,7 +406,7 @@ namespace PelleRex.Starport
 			}
 
 			ship.transform.localScale = Vector3.one * scale;
-			ship.transform.SetParent(base.transform, true);
+			ship.transform.SetParent(transform, true);
 			return ship;
 		}
 
@@ -468,7 +468,7 @@ namespace PelleRex.Starport
 			int existingInTarget = 0;
 			for (int i = 0; i < Starports.Count; i++)
 			{
-				if (Starports[i] != null && object.ReferenceEquals(Starports[i].Star, star))
+				if (Starports[i] != null && ReferenceEquals(Starports[i].Star, star))
 				{
 					existingInTarget++;
 				}
@@ -476,7 +476,7 @@ namespace PelleRex.Starport
 
 			for (int i = 0; i < Deployments.Count; i++)
 			{
-				if (Deployments[i] != null && object.ReferenceEquals(Deployments[i].TargetStar, star))
+				if (Deployments[i] != null && ReferenceEquals(Deployments[i].TargetStar, star))
 				{
 					existingInTarget++;
 				}
@@ -831,9 +831,9 @@ namespace PelleRex.Starport
 				}
 
 				double capacity = StationEnergyCapacityForLevel(station.Level);
-				double recommended = StationEnergyMwPerLevel * Mathf.Max(1, station.Level) * Mathf.Max(1, station.Level);
+				double chargeMw = StationEnergyMwPerLevel * Mathf.Max(1, station.Level) * Mathf.Max(1, station.Level);
 				double storedBefore = station.EnergyStoredGj;
-				station.EnergyStoredGj = Math.Min(capacity, storedBefore + recommended * 0.001 * deltaTime);
+				station.EnergyStoredGj = Math.Min(capacity, storedBefore + chargeMw * 0.001 * deltaTime);
 				StarportPlasma.Update(station);
 			}
 		}
@@ -888,10 +888,10 @@ namespace PelleRex.Starport
 			double energyGj;
 			double distance;
 			bool sameSystem;
-			StarportPlanet current2;
+			StarportPlanet sourceStation;
 			double available;
-			GatePlanetQuote(planet, useWarper, out energyGj, out distance, out sameSystem, out current2, out available);
-			if (current2 == null || !sameSystem)
+			GatePlanetQuote(planet, useWarper, out energyGj, out distance, out sameSystem, out sourceStation, out available);
+			if (sourceStation == null || !sameSystem)
 			{
 				Notify("行星目标只对本星系开放");
 				return;
@@ -903,28 +903,27 @@ namespace PelleRex.Starport
 				return;
 			}
 
-			current2.EnergyStoredGj -= energyGj;
+			sourceStation.EnergyStoredGj -= energyGj;
 			if (useWarper)
 			{
 				int itemId;
-				player.mecha.warpStorage.TakeItem(WarperItemId, 1, out itemId);
+				player.mecha.warpStorage.TakeItem(WarperItemId, GateWarperCost, out itemId);
 			}
 
 			float speed = GateSpeedLyPerSec(player);
 			double travel = distance / 60.0;
-			double totalEnergy = energyGj;
 			double totalSeconds = Math.Max(1.5, travel / speed);
 			long totalTicks = Math.Max(90L, (long)Math.Ceiling(totalSeconds * 60.0));
 			UnloadLocalPlanetForGate("行星跃迁起飞");
-			gateTransitSource = current2;
+			gateTransitSource = sourceStation;
 			gateTransitTarget = null;
 			gateTransitPlanet = planet;
 			gateTransitStartTick = GameMain.gameTick;
 			gateEjectEndTick = gateTransitStartTick + 90L;
 			gateTransitEndTick = gateEjectEndTick + totalTicks;
 			gateEjectFrom = player.uPosition;
-			gateEjectUp = current2.Deck != null ? current2.Deck.transform.right : (player.transform != null ? player.transform.up : Vector3.up);
-			gateEjectTo = StationDeckCenter(current2) + (VectorLF3)gateEjectUp * 1500.0;
+			gateEjectUp = sourceStation.Deck != null ? sourceStation.Deck.transform.right : (player.transform != null ? player.transform.up : Vector3.up);
+			gateEjectTo = StationDeckCenter(sourceStation) + (VectorLF3)gateEjectUp * 1500.0;
 			gateTransitSourceReleased = false;
 			if (GameMain.data != null)
 			{
@@ -933,7 +932,7 @@ namespace PelleRex.Starport
 				GameMain.data.disableController = true;
 			}
 
-			Notify("星门充能：行星 " + planet.displayName + "，" + distance.ToString("0.##") + " AU，约 " + totalSeconds.ToString("0.#") + " 秒；耗 " + totalEnergy.ToString("0.##") + " GJ" + (useWarper ? " + 1 翘曲器" : "（不耗翘曲器，能量加价）") + "；先垂直弹射 1500 m");
+			Notify("星门充能：行星 " + planet.displayName + "，" + distance.ToString("0.##") + " AU，约 " + totalSeconds.ToString("0.#") + " 秒；耗 " + energyGj.ToString("0.##") + " GJ" + (useWarper ? " + 1 翘曲器" : "（不耗翘曲器，能量加价）") + "；先垂直弹射 1500 m");
 		}
 
 		public void GateJump(StarportPlanet target)
@@ -984,12 +983,11 @@ namespace PelleRex.Starport
 			if (useWarper)
 			{
 				int itemId;
-				player.mecha.warpStorage.TakeItem(WarperItemId, 1, out itemId);
+				player.mecha.warpStorage.TakeItem(WarperItemId, GateWarperCost, out itemId);
 			}
 
 			float speed = GateSpeedLyPerSec(player);
 			double travel = sameSystem ? distance / 60.0 : distance;
-			double totalEnergy = energyGj;
 			double totalSeconds = Math.Max(1.5, travel / speed);
 			long totalTicks = Math.Max(90L, (long)Math.Ceiling(totalSeconds * 60.0));
 			gateTransitSource = current;
@@ -1010,7 +1008,7 @@ namespace PelleRex.Starport
 				GameMain.data.disableController = true;
 			}
 
-			Notify("星门充能：" + (sameSystem ? distance.ToString("0.##") + " AU" : distance.ToString("0.##") + " ly") + "，速度 " + speed.ToString("0.###") + " ly/s，约 " + totalSeconds.ToString("0.#") + " 秒；耗 " + totalEnergy.ToString("0.##") + " GJ" + (useWarper ? " + 1 翘曲器" : "（不耗翘曲器，能量加价）") + "；先垂直弹射 1500 m");
+			Notify("星门充能：" + (sameSystem ? distance.ToString("0.##") + " AU" : distance.ToString("0.##") + " ly") + "，速度 " + speed.ToString("0.###") + " ly/s，约 " + totalSeconds.ToString("0.#") + " 秒；耗 " + energyGj.ToString("0.##") + " GJ" + (useWarper ? " + 1 翘曲器" : "（不耗翘曲器，能量加价）") + "；先垂直弹射 1500 m");
 		}
 
 		private void CompleteGateJumpToPlanet(PlanetData planet)
@@ -1063,7 +1061,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogError((object)("[Starport] 行星落地 ArrivePlanet 失败 planet=" + planet.id + " " + planet.displayName + "：" + ex));
+				Plugin.Log.LogError("[Starport] 行星落地 ArrivePlanet 失败 planet=" + planet.id + " " + planet.displayName + "：" + ex);
 				RestoreGateTransitController();
 				Notify("行星落地失败：" + planet.displayName + "，请查看日志");
 				return;
@@ -1082,7 +1080,7 @@ namespace PelleRex.Starport
 
 			landingTarget = null;
 			RestoreGateTransitController();
-			Plugin.Log.LogInfo((object)("[Starport] 行星落地 planet=" + planet.id + " " + planet.displayName + " local=" + landing + " radius=" + planet.realRadius + " birth=" + planet.birthPoint + " loaded=" + planet.loaded + " factoryLoaded=" + planet.factoryLoaded));
+			Plugin.Log.LogInfo("[Starport] 行星落地 planet=" + planet.id + " " + planet.displayName + " local=" + landing + " radius=" + planet.realRadius + " birth=" + planet.birthPoint + " loaded=" + planet.loaded + " factoryLoaded=" + planet.factoryLoaded);
 			Notify("星门跃迁到行星 " + planet.displayName);
 		}
 
@@ -1105,7 +1103,7 @@ namespace PelleRex.Starport
 			long tick = GameMain.gameTick;
 			if (tick < gateEjectEndTick && player != null)
 			{
-				float ejectT = Mathf.Clamp01((tick - gateTransitStartTick) / Mathf.Max(1f, (float)(gateEjectEndTick - gateTransitStartTick)));
+				float ejectT = Mathf.Clamp01((tick - gateTransitStartTick) / Mathf.Max(1f, gateEjectEndTick - gateTransitStartTick));
 				player.uPosition = gateEjectFrom + (gateEjectTo - gateEjectFrom) * ejectT;
 				player.uVelocity = (VectorLF3)gateEjectUp * 1000.0;
 				player.planetId = 0;
@@ -1128,7 +1126,7 @@ namespace PelleRex.Starport
 					ReleaseStationRenderers(gateTransitSource.Planet);
 				}
 
-				float flightT = Mathf.Clamp01((tick - gateEjectEndTick) / Mathf.Max(1f, (float)(gateTransitEndTick - gateEjectEndTick)));
+				float flightT = Mathf.Clamp01((tick - gateEjectEndTick) / Mathf.Max(1f, gateTransitEndTick - gateEjectEndTick));
 				VectorLF3 destination;
 				if (planetTarget != null)
 				{
@@ -1232,7 +1230,7 @@ namespace PelleRex.Starport
 			{
 				if (Starports.Count > 0 || RetiredPlanets.Count > 0)
 				{
-					Plugin.Log.LogInfo((object)("[Starport] 清理运行时站点：站 " + Starports.Count + " 座、退役占位 " + RetiredPlanets.Count + " 座，伪星球标记为未加载"));
+					Plugin.Log.LogInfo("[Starport] 清理运行时站点：站 " + Starports.Count + " 座、退役占位 " + RetiredPlanets.Count + " 座，伪星球标记为未加载");
 				}
 
 				for (int i = 0; i < Starports.Count; i++)
@@ -1379,7 +1377,7 @@ namespace PelleRex.Starport
 				catch (Exception ex)
 				{
 					station.InfrastructureReady = true;
-					Plugin.Log.LogError((object)("[Starport] 注入隐藏基础设施异常：" + ex));
+					Plugin.Log.LogError("[Starport] 注入隐藏基础设施异常：" + ex);
 				}
 			}
 		}
@@ -1602,14 +1600,14 @@ namespace PelleRex.Starport
 		public static void SnapDeck(PlanetData planet, Vector3 pos, bool onTerrain, int gridSize, out Vector3 result)
 		{
 			StarportPlanet station = Find(planet);
-			float gridSnap = DeckGrid * Mathf.Max(1, gridSize);
+			float gridSnap = DeckGridStep * Mathf.Max(1, gridSize);
 			float half = station != null ? station.DeckHalf : 50f;
 			if (station == null || station.Deck == null)
 			{
 				// No deck transform (shouldn't happen for our injected planets); keep the old world-space clamp as fallback.
-				float x = Mathf.Clamp(Mathf.Round(pos.y / gridSnap) * gridSnap, -half, half);
+				float y = Mathf.Clamp(Mathf.Round(pos.y / gridSnap) * gridSnap, -half, half);
 				float z = Mathf.Clamp(Mathf.Round(pos.z / gridSnap) * gridSnap, -half, half);
-				result = new Vector3(-planet.realRadius, x, z);
+				result = new Vector3(-planet.realRadius, y, z);
 				return;
 			}
 
@@ -1620,7 +1618,7 @@ namespace PelleRex.Starport
 			PlayerController controller = GameMain.mainPlayer != null ? GameMain.mainPlayer.controller : null;
 			if (controller != null && controller.actionBuild != null && controller.actionBuild.activeTool is BuildTool_Path && local.x > 0.5f)
 			{
-				local.x = Mathf.Clamp(Mathf.Round(local.x / DeckGrid) * DeckGrid, 0f, 80f);
+				local.x = Mathf.Clamp(Mathf.Round(local.x / DeckGridStep) * DeckGridStep, 0f, 80f);
 			}
 			else
 			{
@@ -1730,8 +1728,7 @@ namespace PelleRex.Starport
 				return false;
 			}
 
-			StarData[] stars = GameMain.galaxy.stars;
-			foreach (StarData candidate in stars)
+			foreach (StarData candidate in GameMain.galaxy.stars)
 			{
 				if (ReferenceEquals(candidate, star))
 				{
@@ -1781,7 +1778,7 @@ namespace PelleRex.Starport
 					Vector3 deckLocal = Maths.QInvRotateLF(GameMain.data.relativeRot, deckCenter);
 					station.Deck.transform.position = deckLocal;
 					VectorLF3 towardStar = station.Star.uPosition - orbitCenter;
-					float yaw = Mathf.Atan2((float)towardStar.z, (float)towardStar.x) * 57.29578f;
+					float yaw = Mathf.Atan2((float)towardStar.z, (float)towardStar.x) * Mathf.Rad2Deg;
 					station.Deck.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
 					station.Deck.SetActive(value: true);
 					if (station.DeckGrid == null)
@@ -2064,10 +2061,10 @@ namespace PelleRex.Starport
 
 			string typeName = StationTypeName(station);
 			string starName = station.Star != null ? station.Star.displayName : "未知星系";
-			string rename = "【" + typeName + " - " + starName + " / " + StationId(station) + "】" + rest;
-			station.Label = rename;
-			station.Planet.overrideName = rename;
-			station.Planet.name = rename;
+			string label = "【" + typeName + " - " + starName + " / " + StationId(station) + "】" + rest;
+			station.Label = label;
+			station.Planet.overrideName = label;
+			station.Planet.name = label;
 			if (GameMain.galaxy != null)
 			{
 				GameMain.galaxy.NotifyAstroNameChange(station.Planet.id);
@@ -2113,7 +2110,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 清理矿脉详情失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 清理矿脉详情失败：" + ex.Message);
 			}
 
 			try
@@ -2125,7 +2122,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 清理标记详情失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 清理标记详情失败：" + ex.Message);
 			}
 
 			try
@@ -2145,7 +2142,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 清理行星详情失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 清理行星详情失败：" + ex.Message);
 			}
 		}
 
@@ -2181,7 +2178,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 清站传送带渲染失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 清站传送带渲染失败：" + ex.Message);
 			}
 
 			StarportPlanet station = Find(planet);
@@ -2210,7 +2207,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 移除站模型失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 移除站模型失败 entity=" + i + "：" + ex.Message);
 					}
 
 					entity.modelId = 0;
@@ -2225,7 +2222,7 @@ namespace PelleRex.Starport
 				}
 				catch (Exception ex)
 				{
-					Plugin.Log.LogWarning((object)("[Starport] 移除站碰撞体失败 entity=" + i + "：" + ex.Message));
+					Plugin.Log.LogWarning("[Starport] 移除站碰撞体失败 entity=" + i + "：" + ex.Message);
 				}
 
 				try
@@ -2242,7 +2239,7 @@ namespace PelleRex.Starport
 				}
 				catch (Exception ex)
 				{
-					Plugin.Log.LogWarning((object)("[Starport] 移除站显示附属失败 entity=" + i + "：" + ex.Message));
+					Plugin.Log.LogWarning("[Starport] 移除站显示附属失败 entity=" + i + "：" + ex.Message);
 				}
 
 				try
@@ -2258,7 +2255,7 @@ namespace PelleRex.Starport
 				}
 				catch (Exception ex)
 				{
-					Plugin.Log.LogWarning((object)("[Starport] 移除站显示警告失败 entity=" + i + "：" + ex.Message));
+					Plugin.Log.LogWarning("[Starport] 移除站显示警告失败 entity=" + i + "：" + ex.Message);
 				}
 
 				entity.colliderId = 0;
@@ -2287,7 +2284,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 移除站战斗警告失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 移除站战斗警告失败 entity=" + i + "：" + ex.Message);
 					}
 
 					try
@@ -2296,7 +2293,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 注销站战斗目标失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 注销站战斗目标失败 entity=" + i + "：" + ex.Message);
 					}
 
 					try
@@ -2305,7 +2302,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 移除站战斗状态失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 移除站战斗状态失败 entity=" + i + "：" + ex.Message);
 					}
 				}
 
@@ -2340,7 +2337,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 重建站显示失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 重建站显示失败 entity=" + i + "：" + ex.Message);
 					}
 
 					if (entity.modelId != 0)
@@ -2356,7 +2353,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 重建站传送带渲染失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 重建站传送带渲染失败：" + ex.Message);
 			}
 
 			try
@@ -2365,11 +2362,11 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 刷新站碰撞体失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 刷新站碰撞体失败：" + ex.Message);
 			}
 
 			station.RenderVersion = gpuResetVersion;
-			Plugin.Log.LogInfo((object)("[Starport] 重建站内模型实例 " + rebuiltModels + " 个 version=" + gpuResetVersion));
+			Plugin.Log.LogInfo("[Starport] 重建站内模型实例 " + rebuiltModels + " 个 version=" + gpuResetVersion);
 		}
 
 		public void TeleportToStation()
@@ -2480,7 +2477,7 @@ namespace PelleRex.Starport
 				GameMain.data.ArrivePlanet(planet);
 			}
 
-			Plugin.Log.LogWarning((object)("[Starport] 落站纠偏：" + landingTarget.Label + " dist=" + distance.ToString("0.#") + " speed=" + speed.ToString("0.#") + " remaining=" + (landingLockUntil - GameMain.gameTick)));
+			Plugin.Log.LogWarning("[Starport] 落站纠偏：" + landingTarget.Label + " dist=" + distance.ToString("0.#") + " speed=" + speed.ToString("0.#") + " remaining=" + (landingLockUntil - GameMain.gameTick));
 		}
 
 		private void DoTeleport(StarportPlanet station)
@@ -2612,12 +2609,12 @@ namespace PelleRex.Starport
 				return;
 			}
 
-			int captured = station.Level + 1;
-			float newDeckHalf = DeckSizeForLevel(captured) * 0.5f;
+			int newLevel = station.Level + 1;
+			float newDeckHalf = DeckSizeForLevel(newLevel) * 0.5f;
 			float oldDeckHalf = station.DeckHalf;
-			station.Level = captured;
+			station.Level = newLevel;
 			station.DeckHalf = newDeckHalf;
-			station.EnergyStoredGj = Math.Min(station.EnergyStoredGj, StationEnergyCapacityForLevel(captured));
+			station.EnergyStoredGj = Math.Min(station.EnergyStoredGj, StationEnergyCapacityForLevel(newLevel));
 			if (newDeckHalf != oldDeckHalf)
 			{
 				if (station.Deck != null)
@@ -2639,7 +2636,7 @@ namespace PelleRex.Starport
 
 			StarportInfrastructure.Refresh(station);
 			RebuildStationRenderers(station.Planet);
-			Notify("升级完成：" + station.Label + " → L" + captured + "（甲板 " + (newDeckHalf * 2f).ToString("0") + "×" + (newDeckHalf * 2f).ToString("0") + " m，储能上限 " + StationEnergyCapacityForLevel(captured).ToString("0") + " GJ）");
+			Notify("升级完成：" + station.Label + " → L" + newLevel + "（甲板 " + (newDeckHalf * 2f).ToString("0") + "×" + (newDeckHalf * 2f).ToString("0") + " m，储能上限 " + StationEnergyCapacityForLevel(newLevel).ToString("0") + " GJ）");
 		}
 
 		public void DestroyStation()
@@ -2675,7 +2672,7 @@ namespace PelleRex.Starport
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("[Starport] 退役工厂清实体失败 entity=" + i + "：" + ex.Message));
+						Plugin.Log.LogWarning("[Starport] 退役工厂清实体失败 entity=" + i + "：" + ex.Message);
 					}
 				}
 			}
@@ -2687,7 +2684,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("[Starport] 退役工厂清显示失败：" + ex.Message));
+				Plugin.Log.LogWarning("[Starport] 退役工厂清显示失败：" + ex.Message);
 			}
 
 			if (planet.factoryModel != null && planet.factoryModel.gameObject != null)
@@ -2700,7 +2697,7 @@ namespace PelleRex.Starport
 				planet.gameObject.SetActive(false);
 			}
 
-			Plugin.Log.LogInfo((object)("[Starport] 退役工厂占位 planet=" + planet.id + " factoryIndex=" + planet.factoryIndex));
+			Plugin.Log.LogInfo("[Starport] 退役工厂占位 planet=" + planet.id + " factoryIndex=" + planet.factoryIndex);
 		}
 
 		public void DestroyStation(StarportPlanet station)
@@ -2755,7 +2752,7 @@ namespace PelleRex.Starport
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogError((object)("[Starport] 销毁异常：" + ex));
+				Plugin.Log.LogError("[Starport] 销毁异常：" + ex);
 			}
 
 			if (station.Deck != null)
@@ -2775,7 +2772,7 @@ namespace PelleRex.Starport
 			}
 
 			StarportPlanet next = GetSelectedOrFirst();
-			Plugin.Log.LogInfo((object)("[Starport] 已销毁" + (next != null ? "，当前选中 " + next.Label : "")));
+			Plugin.Log.LogInfo("[Starport] 已销毁" + (next != null ? "，当前选中 " + next.Label : ""));
 		}
 
 		// The selected station, falling back to the first one. Every action reads this.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PelleRex.Framework.Save;
 using PelleRex.Starport.World;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PelleRex.Starport.Persistence
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using PelleRex.Framework.UI;
 using PelleRex.Starport.Deployment;
 using PelleRex.Starport.World;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace PelleRex.Starport.UI
@@ -25,13 +23,13 @@ namespace PelleRex.Starport.UI
         private const int MaxStationButtons = 12;
         private const int MaxGroupButtons = 4;
         private const int MaxBoostButtons = 8;
-        private const int MaxGateGroups = 2;
+        private const int MaxGatePageButtons = 2;
         private const int MaxGateButtons = 8;
         private GameObject root;
         private Text status;
         private Text deployInfo;
         private Text targetStarText;
-        private Text upgradeButton;
+        private Text upgradeText;
         /// <summary>
         /// Each Texts/Objects pair shares indices: slot i's label sits in the button object at the
         /// same slot i.
@@ -44,8 +42,8 @@ namespace PelleRex.Starport.UI
         private readonly GameObject[] boostButtonObjects = new GameObject[MaxBoostButtons];
         private readonly Text[] gateButtonTexts = new Text[MaxGateButtons];
         private readonly GameObject[] gateButtonObjects = new GameObject[MaxGateButtons];
-        private readonly Text[] gateGroupTexts = new Text[MaxGateGroups];
-        private readonly GameObject[] gateGroupObjects = new GameObject[MaxGateGroups];
+        private readonly Text[] gatePageTexts = new Text[MaxGatePageButtons];
+        private readonly GameObject[] gatePageObjects = new GameObject[MaxGatePageButtons];
         private readonly List<StarData> groupStars = new List<StarData>();
         /// <summary>
         /// Stars whose stations are listed. It persists across refreshes and is only reset the
@@ -151,8 +149,8 @@ namespace PelleRex.Starport.UI
                 UiDrag.KeepOnScreen(root.transform as RectTransform);
                 // On opening, auto-select the station the player stands in and expand its system
                 // so it shows in the list.
-                StarportPlanet first = StarportManager.FindPlayerStation(500f);
-                if (first != null) { StarportManager.SelectStation(first); expandedStars.Add(first.Star); }
+                StarportPlanet atStation = StarportManager.FindPlayerStation(500f);
+                if (atStation != null) { StarportManager.SelectStation(atStation); expandedStars.Add(atStation.Star); }
                 RefreshStatus();
             }
         }
@@ -347,8 +345,7 @@ namespace PelleRex.Starport.UI
                 return;
             }
             UiFactory.EnsureFont();
-            Transform parentTf = game.transform;
-            PanelFrame frame = PanelFrame.Create(parentTf, "PelleRex.StarportPanelBody", PanelWidth, PanelHeight, PanelAnchor.Right, "星港 Starport · 管理", Close, PanelHeader.DragOnly, "按住标题栏拖动 · F9 开关", true, null, 1.15f, 0f, new Vector2(-220f, 0f));
+            PanelFrame frame = PanelFrame.Create(game.transform, "PelleRex.StarportPanelBody", PanelWidth, PanelHeight, PanelAnchor.Right, "星港 Starport · 管理", Close, PanelHeader.DragOnly, "按住标题栏拖动 · F9 开关", true, null, 1.15f, 0f, new Vector2(-220f, 0f));
             root = frame.Root;
             if (frame.Hint != null) { frame.Hint.color = new Color(0.6f, 0.68f, 0.74f, 1f); }
             status = UiFactory.MakeText("Status", root.transform, 16f, -40f, PanelWidth - 32f, 54f, fontSize: 14, alignment: TextAnchor.UpperLeft);
@@ -401,9 +398,9 @@ namespace PelleRex.Starport.UI
             Text teleport = UiFactory.MakeButton("Teleport", root.transform, 16f, -436f, 198f, 30f,
                 "传送到选中", OnTeleport);
             teleport.fontSize = 13;
-            upgradeButton = UiFactory.MakeButton("Upgrade", root.transform, 222f, -436f, 214f, 30f,
+            upgradeText = UiFactory.MakeButton("Upgrade", root.transform, 222f, -436f, 214f, 30f,
                 "升级选中", OnUpgrade);
-            upgradeButton.fontSize = 13;
+            upgradeText.fontSize = 13;
             Text diag = UiFactory.MakeButton("Diagnostics", root.transform, 16f, -474f, 198f, 30f,
                 "诊断（写日志）", OnDiagnostics);
             diag.fontSize = 13;
@@ -496,15 +493,15 @@ namespace PelleRex.Starport.UI
             gateFilterText = UiFactory.MakeButton("GateFilter", root.transform, 444f, -416f, 236f, 22f,
                 "星系：全部 ▸", OnGateFilterNext);
             gateFilterText.fontSize = 11;
-            for (int i = 0; i < MaxGateGroups; i++)
+            for (int i = 0; i < MaxGatePageButtons; i++)
             {
                 int index = i;
                 Text page = UiFactory.MakeButton("GatePage" + i, root.transform,
                     686f + i * 66f, -416f, 62f, 22f, i == 0 ? "◀" : "▶", () => { if (index == 0) { OnGatePagePrev(); } else { OnGatePageNext(); } });
                 page.fontSize = 11;
-                gateGroupTexts[i] = page;
-                gateGroupObjects[i] = page.transform.parent.gameObject;
-                gateGroupObjects[i].SetActive(false);
+                gatePageTexts[i] = page;
+                gatePageObjects[i] = page.transform.parent.gameObject;
+                gatePageObjects[i].SetActive(false);
             }
             // Gate target list: two columns × four rows, paged.
             for (int i = 0; i < MaxGateButtons; i++)
@@ -550,7 +547,7 @@ namespace PelleRex.Starport.UI
             AttachTooltip(prevPage, "上一页星港。");
             AttachTooltip(nextPage, "下一页星港。");
             AttachTooltip(teleport, "把玩家传送到选中星港的甲板；单站传送会先释放当前站模型。");
-            AttachTooltip(upgradeButton, "消耗基础建站材料升级选中站。L1–L3 会扩大甲板，L4 后只提升储能/充能。");
+            AttachTooltip(upgradeText, "消耗基础建站材料升级选中站。L1–L3 会扩大甲板，L4 后只提升储能/充能。");
             AttachTooltip(diag, "把星港/工厂/实体/电力状态写入 Player.log，排查异常时使用。");
             AttachTooltip(destroy, "销毁选中星港并释放显示；二次确认。本次游戏内销毁过后仍禁止存档，需重启再存。");
             AttachTooltip(prevStar, "切换到上一个目标恒星系。");
@@ -574,9 +571,9 @@ namespace PelleRex.Starport.UI
                 + " 先垂直弹射 1500 m，再航渡，结束后落到目标甲板。");
             AttachTooltip(gateWarperText, "星门是否消耗 1 个翘曲器；不消耗时同星系每 AU +0.333%、跨星系每 ly +20% 能量。");
             AttachTooltip(gateFilterText, "在全部星系和已有星港的星系之间循环筛选目标。");
-            for (int i = 0; i < MaxGateGroups; i++)
+            for (int i = 0; i < MaxGatePageButtons; i++)
             {
-                AttachTooltip(gateGroupTexts[i], "星门目标列表翻页。");
+                AttachTooltip(gatePageTexts[i], "星门目标列表翻页。");
             }
             for (int i = 0; i < MaxGateButtons; i++)
             {
@@ -660,14 +657,14 @@ namespace PelleRex.Starport.UI
                     storedGj += StarportManager.BoostAvailableGj(station);
                     // Summed stored energy is capped at 298 GJ: 0.2 × 298 = 59.6 AU/s of boost,
                     // which nearly reaches the 60.15 AU/s speed ceiling.
-                    if (storedGj >= 298d)
+                    if (storedGj >= StarportManager.MaxBoostGj)
                     {
-                        storedGj = 298d;
+                        storedGj = StarportManager.MaxBoostGj;
                         break;
                     }
                 }
             }
-            double speed = Math.Min(60.15f, StarportManager.DeploySpeedAuPerSec(effectiveLevel) + 0.2 * storedGj);
+            double speed = Math.Min(StarportManager.MaxDeploySpeedAuPerSec, StarportManager.DeploySpeedAuPerSec(effectiveLevel) + 0.2 * storedGj);
             // Keeps the travel-time division finite if the level table yields no speed.
             if (speed < 0.0001) { speed = 0.2; }
             double seconds = au / speed;
@@ -839,11 +836,11 @@ namespace PelleRex.Starport.UI
                     ? (hasWarper ? Color.white : new Color(1f, 0.55f, 0.45f, 1f))
                     : new Color(1f, 0.82f, 0.4f, 1f);
             }
-            for (int i = 0; i < MaxGateGroups; i++)
+            for (int i = 0; i < MaxGatePageButtons; i++)
             {
                 bool show = pages > 1 && i < 2;
-                gateGroupObjects[i].SetActive(show);
-                if (show) { gateGroupTexts[i].text = i == 0 ? "◀" : "▶"; }
+                gatePageObjects[i].SetActive(show);
+                if (show) { gatePageTexts[i].text = i == 0 ? "◀" : "▶"; }
             }
             for (int i = 0; i < MaxGateButtons; i++)
             {
@@ -1068,12 +1065,12 @@ namespace PelleRex.Starport.UI
                 }
             }
 
-            if (upgradeButton != null && selected != null)
+            if (upgradeText != null && selected != null)
             {
                 int maxLevel = StarportManager.MaxLevelFor(selected);
                 // "尺寸封顶" appears for the next level 3 and above, matching the tooltip that only
                 // L1–L3 enlarge the deck.
-                upgradeButton.text = selected.Level >= maxLevel
+                upgradeText.text = selected.Level >= maxLevel
                     ? "已满级 L" + selected.Level
                     : "升级 → L" + (selected.Level + 1) + (selected.Level + 1 >= 3 ? "（尺寸封顶）" : "");
             }
