@@ -1,4 +1,3 @@
-using PelleRex.Starport.Starmap;
 using HarmonyLib;
 
 namespace PelleRex.Starport.Patches;

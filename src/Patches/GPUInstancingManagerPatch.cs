@@ -74,7 +74,7 @@ internal static class PlanetFactoryCreateEntityDisplayPatch {
         if (entity.id == 0 || entity.modelIndex == 0 || entity.modelId != 0) return;
 
         entity.modelId = GameMain.gpuiManager.AddModel(
-                (int)entity.modelIndex, entityId, entity.pos, entity.rot, true);
+                entity.modelIndex, entityId, entity.pos, entity.rot, true);
         if (entity.modelId == 0) {
             Plugin.Log.LogWarning($"[Starport] 实体模型实例化失败 entity={entityId} modelIndex={entity.modelIndex} activePlanet={GameMain.localPlanet?.id ?? 0}");
         }

@@ -19,7 +19,7 @@ internal static class PlayerControllerApplyGravityPatch {
 
         Vector3 up = StarportManager.GetStationUp(planet);
         Vector3 gravity = -up * 9.8f;
-        __instance.universalGravity = Maths.QRotateLF(GameMain.data.relativeRot, (VectorLF3)gravity);
+        __instance.universalGravity = Maths.QRotateLF(GameMain.data.relativeRot, gravity);
         __instance.localGravity = gravity;
         if (!GameMain.mainPlayer.sailing && !GameMain.data.disableController && GameMain.mainPlayer.isAlive)
             __instance.AddLocalForce(__instance.localGravity);

@@ -1,6 +1,5 @@
 using PelleRex.Starport.Starmap;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PelleRex.Starport.Patches;
 
@@ -13,7 +12,7 @@ internal static class UIStarmapSetViewStarPatch {
     /// Runs after every SetViewStar, so Ensure can be called repeatedly for the same star.
     /// </summary>
     private static void Postfix(UIStarmap __instance, StarData star) {
-        Starport.Starmap.StarportStarmap.Ensure(__instance, star);
+        StarportStarmap.Ensure(__instance, star);
     }
 }
 

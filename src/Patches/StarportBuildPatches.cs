@@ -1,4 +1,3 @@
-using PelleRex.Starport.World;
 using HarmonyLib;
 using UnityEngine;
 
@@ -23,10 +22,10 @@ namespace PelleRex.Starport.Patches
 
             // Taken before anything below overwrites castObjectId, so it reflects only the base
             // raycast hit.
-            bool snappedToBelt = __instance.castObjectId != 0;
+            bool hitObject = __instance.castObjectId != 0;
             __instance.castGroundPosSnapped = modelPos;
             // When the base hit an object, castGroundPos keeps the base value.
-            if (!snappedToBelt) __instance.castGroundPos = modelPos;
+            if (!hitObject) __instance.castGroundPos = modelPos;
 
             // 在 2.5m 半径内找最近传送带；只认 beltId>0。
             if (__instance.handPrefabDesc.isMonitor || __instance.handPrefabDesc.addonType == EAddonType.Belt)
@@ -46,7 +45,7 @@ namespace PelleRex.Starport.Patches
             }
 
             // With no belt nearby, the object the base hit stays the target.
-            if (snappedToBelt)
+            if (hitObject)
             {
                 __instance.cursorTarget = __instance.castObjectPos;
                 __instance.controller.cmd.test = __instance.castObjectPos;
@@ -109,14 +108,14 @@ namespace PelleRex.Starport.Patches
         /// Shared by the normal and strict searches. Adds one fallback belt only when the base
         /// found none for this preview.
         /// </summary>
-        internal static void TryAddCandidate(BuildTool_Addon __instance, int bpIndex)
+        internal static void TryAddCandidate(BuildTool_Addon tool, int bpIndex)
         {
-            if (__instance.planet == null || !StarportManager.IsStation(__instance.planet)) return;
-            if (__instance.handPrefabDesc == null || __instance.handPrefabDesc.addonType != EAddonType.Belt) return;
+            if (tool.planet == null || !StarportManager.IsStation(tool.planet)) return;
+            if (tool.handPrefabDesc == null || tool.handPrefabDesc.addonType != EAddonType.Belt) return;
 
-            int[][] potential = PotentialRef(__instance);
-            int[][] addonArea = AddonAreaRef(__instance);
-            int[] cursor = CursorRef(__instance);
+            int[][] potential = PotentialRef(tool);
+            int[][] addonArea = AddonAreaRef(tool);
+            int[] cursor = CursorRef(tool);
             if (potential == null || addonArea == null || cursor == null) return;
             // bpIndex must be valid for all three arrays, and is checked against the preview list
             // below.
@@ -124,11 +123,11 @@ namespace PelleRex.Starport.Patches
             if (cursor[bpIndex] > 0) return; // 基类已落本槽带候选
             if (potential[bpIndex] == null || potential[bpIndex].Length == 0) return;
             if (addonArea[bpIndex] == null || addonArea[bpIndex].Length == 0) return;
-            if (bpIndex >= __instance.buildPreviews.Count) return;
+            if (bpIndex >= tool.buildPreviews.Count) return;
 
-            BuildPreview bp = __instance.buildPreviews[bpIndex];
+            BuildPreview bp = tool.buildPreviews[bpIndex];
             int nearest = BuildToolAddonUpdateRaycastPatch.FindNearestBeltEntity(
-                __instance.factory.entityPool, __instance.factory.entityCursor, bp.lpos, 2.5f);
+                tool.factory.entityPool, tool.factory.entityCursor, bp.lpos, 2.5f);
             if (nearest == 0) return; // 兜底圈未命中，保持原行为
 
             // The entry is the belt id shifted left by 4, e.g. 37 becomes 592. With the cursor at

@@ -7,10 +7,10 @@ namespace PelleRex.Starport.Starmap
     {
         public enum LabelState { Visible, Greyed, Hidden }
 
-        public static LabelState NodeLabelState(StarData star, bool starFacing)
+        public static LabelState NodeLabelState(StarData star, bool behindStar)
         {
             if (star == null) return LabelState.Hidden;
-            return starFacing ? LabelState.Greyed : LabelState.Visible;
+            return behindStar ? LabelState.Greyed : LabelState.Visible;
         }
     }
 }

@@ -1,4 +1,3 @@
-using PelleRex.Starport.World;
 using UnityEngine;
 
 namespace PelleRex.Starport.Starmap
@@ -87,15 +86,15 @@ namespace PelleRex.Starport.Starmap
                 if (station.SpaceLabelAstroCursor != entityData.srid)
                 {
                     station.SpaceLabelAstroCursor = entityData.srid;
-                    Vector3 vector = Vector3.up * ((float)(station.Star.isBincompact ? 11.0 : 7.0) + station.OrbitRadiusAu * 40000f + 0.05f);
-                    Quaternion rha = station.Planet != null ? station.Planet.runtimeOrbitRotation : Quaternion.identity;
-                    Quaternion right = station.Star.runtimeRotation * rha;
-                    Vector3 p = station.Star.position + right * vector;
-                    station.ClusterLabel.Setup(1f, 15f, p);
+                    Vector3 offset = Vector3.up * ((float)(station.Star.isBincompact ? 11.0 : 7.0) + station.OrbitRadiusAu * 40000f + 0.05f);
+                    Quaternion orbitRotation = station.Planet != null ? station.Planet.runtimeOrbitRotation : Quaternion.identity;
+                    Quaternion rotation = station.Star.runtimeRotation * orbitRotation;
+                    Vector3 position = station.Star.position + rotation * offset;
+                    station.ClusterLabel.Setup(1f, 15f, position);
                 }
 
-                bool starFacing = Vector3.Dot(starmap.mainCamera.transform.forward, station.ClusterLabel.transform.position - station.Star.position) > 0f;
-                StarNebulaVisibility.LabelState labelState = StarNebulaVisibility.NodeLabelState(station.Star, starFacing);
+                bool behindStar = Vector3.Dot(starmap.mainCamera.transform.forward, station.ClusterLabel.transform.position - station.Star.position) > 0f;
+                StarNebulaVisibility.LabelState labelState = StarNebulaVisibility.NodeLabelState(station.Star, behindStar);
                 bool visible = labelState != StarNebulaVisibility.LabelState.Hidden;
                 Matrix4x4 localToWorldMatrix = station.ClusterLabel != null && station.ClusterLabel.transform.parent != null
                     ? station.ClusterLabel.transform.parent.localToWorldMatrix

@@ -215,11 +215,11 @@ namespace PelleRex.Starport.World
             m.color = color;
             // Culling is turned off so faces show from both sides whatever their triangle winding.
             // This only takes effect on shaders that read a _Cull property.
-            m.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
+            m.SetInt("_Cull", (int)CullMode.Off);
             if (transparent)
             {
                 // The Transparent queue draws the grid after the opaque deck.
-                m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
+                m.renderQueue = (int)RenderQueue.Transparent;
             }
             return m;
         }

@@ -85,8 +85,8 @@ namespace PelleRex.Starport.World
             int solarEntityId = AddInfrastructureEntity(factory, solarItem, solarPos, vertRot);
             station.SolarEntity = solarEntityId;
             // 发电机：genEnergyPerTick 按当前等级（随升级重算）。
-            int genCursor = power.NewGeneratorComponent(solarEntityId, solarItem.prefabDesc);
-            ref var genComponent = ref power.genPool[genCursor];
+            int genId = power.NewGeneratorComponent(solarEntityId, solarItem.prefabDesc);
+            ref var genComponent = ref power.genPool[genId];
             // The prototype is photovoltaic, but the component is flagged only as wind.
             genComponent.wind = true;
             genComponent.photovoltaic = false;
@@ -94,7 +94,7 @@ namespace PelleRex.Starport.World
             genComponent.geothermal = false;
             genComponent.genEnergyPerTick = SolarEnergyPerTick(station.Level);
             // 电力节点：覆盖发电机与护盾。
-            int nodeCursor = power.NewNodeComponent(solarEntityId, 0f, CoverRadius(station.DeckHalf));
+            int nodeId = power.NewNodeComponent(solarEntityId, 0f, CoverRadius(station.DeckHalf));
 
             if (shieldItem != null)
             {
@@ -107,8 +107,8 @@ namespace PelleRex.Starport.World
                 long boostedRequest = shieldRequest > long.MaxValue / 100L ? long.MaxValue : shieldRequest * 100L;
                 // Only the work request is boosted; the idle draw keeps the prototype's value.
                 power.NewConsumerComponent(shieldEntityId, boostedRequest, shieldIdle);
-                int genCursor2 = defense.NewFieldGeneratorComponent(shieldEntityId, shieldItem.prefabDesc);
-                ref var field = ref defense.fieldGenerators.buffer[genCursor2];
+                int fieldGenId = defense.NewFieldGeneratorComponent(shieldEntityId, shieldItem.prefabDesc);
+                ref var field = ref defense.fieldGenerators.buffer[fieldGenId];
                 // 初始 energy = capacity，让护盾立刻激活。
                 long initialEnergy = field.energyCapacity;
                 field.energy = initialEnergy;
@@ -119,7 +119,7 @@ namespace PelleRex.Starport.World
             station.InfrastructureReady = true;
             // Turrets are ensured after InfrastructureReady is set.
             StarportPlasma.Ensure(station, factory);
-            Plugin.Log.LogInfo("[Starport] 已注入电网/太阳能/护盾：gen=" + genCursor + " node=" + nodeCursor +
+            Plugin.Log.LogInfo("[Starport] 已注入电网/太阳能/护盾：gen=" + genId + " node=" + nodeId +
                                " 覆盖=" + coverRadius.ToString("0.0") + "m" +
                                " 太阳能=" + SolarEnergyPerTick(station.Level) + "/tick" +
                                " 模型位置=" + solarPos.ToString("0.0") + " / " + shieldPos.ToString("0.0"));
@@ -154,20 +154,20 @@ namespace PelleRex.Starport.World
                 // gets the current cover radius, and its id is written back onto the entity.
                 if (oldNode > 0 && oldNode < power.nodePool.Length && power.nodePool[oldNode].id == oldNode)
                     power.RemoveNodeComponent(oldNode);
-                int nodeCursor = power.NewNodeComponent(station.SolarEntity, 0f, CoverRadius(station.DeckHalf));
-                solarEntity.powerNodeId = nodeCursor;
-                int genCursor = solarEntity.powerGenId;
+                int nodeId = power.NewNodeComponent(station.SolarEntity, 0f, CoverRadius(station.DeckHalf));
+                solarEntity.powerNodeId = nodeId;
+                int genId = solarEntity.powerGenId;
                 // Output is recomputed for the current level on every refresh.
-                if (genCursor > 0 && genCursor < power.genPool.Length)
-                    power.genPool[genCursor].genEnergyPerTick = SolarEnergyPerTick(station.Level);
+                if (genId > 0 && genId < power.genPool.Length)
+                    power.genPool[genId].genEnergyPerTick = SolarEnergyPerTick(station.Level);
             }
             // 护盾发电机位置跟随实体；能量充满。
             if (defense != null && IsValidEntity(factory, station.ShieldEntity))
             {
-                int genCursor = factory.entityPool[station.ShieldEntity].fieldGenId;
-                if (genCursor > 0 && genCursor < defense.fieldGenerators.buffer.Length)
+                int fieldGenId = factory.entityPool[station.ShieldEntity].fieldGenId;
+                if (fieldGenId > 0 && fieldGenId < defense.fieldGenerators.buffer.Length)
                 {
-                    ref var field = ref defense.fieldGenerators.buffer[genCursor];
+                    ref var field = ref defense.fieldGenerators.buffer[fieldGenId];
                     field.holder.x = shieldPos.x;
                     field.holder.y = shieldPos.y;
                     field.holder.z = shieldPos.z;
@@ -219,13 +219,13 @@ namespace PelleRex.Starport.World
                 int g = net.generators[i];
                 if (g > 0 && g < power.genPool.Length) supply += power.genPool[g].genEnergyPerTick;
             }
-            long idle = net.energyRequired - consumer.requiredEnergy;
+            long otherDemand = net.energyRequired - consumer.requiredEnergy;
             // Clamped so that if the net's total is below the shield's own request, the shield
             // gets the full supply.
-            if (idle < 0) idle = 0;
-            long allowed = supply - idle;
+            if (otherDemand < 0) otherDemand = 0;
+            long allowed = supply - otherDemand;
             if (allowed <= 0) { consumer.SetRequiredEnergy(0d); return; }
-            if (consumer.requiredEnergy > allowed) consumer.SetRequiredEnergy((double)allowed);
+            if (consumer.requiredEnergy > allowed) consumer.SetRequiredEnergy(allowed);
         }
 
         // 程序化实体：手填 EntityData（modelIndex/protoId 来自道具原型）→ AddEntityData → CreateEntityDisplayComponents 建渲染实例。

@@ -123,12 +123,12 @@ namespace PelleRex.Starport.World
                 if (StarportInfrastructure.IsValidEntity(factory, entityId))
                 {
                     int turretId = factory.entityPool[entityId].turretId;
-                    var defenseClear = factory.defenseSystem;
-                    if (defenseClear != null && turretId > 0 && turretId < defenseClear.turrets.buffer.Length)
+                    var defense = factory.defenseSystem;
+                    if (defense != null && turretId > 0 && turretId < defense.turrets.buffer.Length)
                     {
-                        var turretClear = defenseClear.turrets.buffer[turretId];
-                        if (turretClear.id == turretId)
-                            station.PlasmaAmmoReserve += Mathf.Max(0, turretClear.bulletCount) + Mathf.Max(0, turretClear.itemCount);
+                        var turret = defense.turrets.buffer[turretId];
+                        if (turret.id == turretId)
+                            station.PlasmaAmmoReserve += Mathf.Max(0, turret.bulletCount) + Mathf.Max(0, turret.itemCount);
                     }
 
                     // A removal that throws is logged, and its id is still dropped from the list

@@ -10,8 +10,8 @@ internal static class GalaxyDataPlanetByIdPatch {
     /// placeholder. Ids that match neither fall through to the vanilla lookup.
     /// </summary>
     private static bool Prefix(int planetId, ref PlanetData __result) {
-        if (StarportPersistence.TryGetPlaceholder(planetId, out PlanetData ph)) {
-            __result = ph;
+        if (StarportPersistence.TryGetPlaceholder(planetId, out PlanetData placeholder)) {
+            __result = placeholder;
             return false;
         }
 
@@ -28,8 +28,8 @@ internal static class GalaxyDataPlanetByAstroIdPatch {
     /// Same resolution order as PlanetById, keyed by astro id.
     /// </summary>
     private static bool Prefix(int astroId, ref PlanetData __result) {
-        if (StarportPersistence.TryGetPlaceholder(astroId, out PlanetData ph)) {
-            __result = ph;
+        if (StarportPersistence.TryGetPlaceholder(astroId, out PlanetData placeholder)) {
+            __result = placeholder;
             return false;
         }
 

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PelleRex.Starport.Starmap;
 using UnityEngine;
 
 namespace PelleRex.Starport.Patches;
@@ -60,9 +59,8 @@ internal static class PlanetAuxDataSnapLinePatch {
             int arcCapacity = snaps.Length - 10;
             if (arcCapacity < 2) return true;
 
-            const float step = 1.3333333f;
             int arcCount = Mathf.Clamp(
-                Mathf.CeilToInt(Vector3.Distance(localStart, localEnd) / step) + 1,
+                Mathf.CeilToInt(Vector3.Distance(localStart, localEnd) / StarportManager.DeckGridStep) + 1,
                 2,
                 arcCapacity);
             for (int i = 0; i < arcCount; i++) {
@@ -85,7 +83,6 @@ internal static class PlanetAuxDataSnapLinePatch {
         Vector3 localEndPoint = deck.InverseTransformPoint(end);
         int capacity = snaps.Length - 10;
         int count = 0;
-        const float gridStep = 1.3333333f;
         float y0 = localBegin.y;
         float z0 = localBegin.z;
         float y2 = localEndPoint.y;
@@ -98,12 +95,12 @@ internal static class PlanetAuxDataSnapLinePatch {
         // The path is L-shaped. Path 2 walks y first and then z; any other value walks z first and
         // then y.
         if (path != 2) {
-            count = FillGridLine(snaps, capacity, count, deck, y0, z0, y0, z2, gridStep);
-            count = FillGridLine(snaps, capacity, count, deck, y0, z2, y2, z2, gridStep);
+            count = FillGridLine(snaps, capacity, count, deck, y0, z0, y0, z2, StarportManager.DeckGridStep);
+            count = FillGridLine(snaps, capacity, count, deck, y0, z2, y2, z2, StarportManager.DeckGridStep);
         }
         else {
-            count = FillGridLine(snaps, capacity, count, deck, y0, z0, y2, z0, gridStep);
-            count = FillGridLine(snaps, capacity, count, deck, y2, z0, y2, z2, gridStep);
+            count = FillGridLine(snaps, capacity, count, deck, y0, z0, y2, z0, StarportManager.DeckGridStep);
+            count = FillGridLine(snaps, capacity, count, deck, y2, z0, y2, z2, StarportManager.DeckGridStep);
         }
 
         // If no point was produced, vanilla handles the drag.
